@@ -8,6 +8,7 @@ using CustomerLibrary.Features.Settings;
 using CustomerLibrary.Features.TermsAndConditions;
 using CustomerLibrary.Features.SubLedgerGroups;
 using CustomerLibrary.Features.CommonEndpoints;
+using CustomerLibrary.Outbox;
 
 using MediatR;
 using Asp.Versioning;
@@ -55,6 +56,9 @@ public static class CustomerConfig
             services.AddTransient<ICommonServices,CommonServices>();
 
             services.AddTransient<GeneralBusinessMethods, GeneralBusinessMethods>();
+            services.AddTransient<IConnectionDbInfo, DbHelper>();
+            services.AddTransient<IUserSyncService, UserSyncService>();
+            services.AddOutboxPublisher(config);
 
             // Versions come from the URL segment, defaulting to 1 when none is given.
             services.AddApiVersioning(opts =>

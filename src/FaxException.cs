@@ -1,5 +1,4 @@
 using System;
-using SF.SFSystem.SFData;
 
 namespace CustomerLibrary
 {

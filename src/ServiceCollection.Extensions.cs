@@ -1,6 +1,6 @@
 using CustomerLibrary.Common.Models;
 using CustomerLibrary.Features.CommonEndpoints.Fetch;
-using CustomerLibrary.Features.CommonEndpoints.Fetch.QueryCommonEndpoints;
+using static CustomerLibrary.Features.CommonEndpoints.Fetch.QueryCommonEndpoints;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -5,7 +5,6 @@ using CustomerLibrary.Common.Helpers;
 using CustomerLibrary.Domain.Entity;
 using Dapper;
 using ImsPosLibraryCore.BusinessModels;
-using ImsPosLibraryCore.Core;
 using System;
 using Newtonsoft.Json;
 using System.Linq;

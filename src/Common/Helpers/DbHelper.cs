@@ -5,7 +5,6 @@ using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ImsPosLibraryCore.BusinessModels;
-using ImsPosLibraryCore.Core;
 using ImsPosLibraryCore.Models;
 using System;
 using System.Data;
@@ -16,7 +15,7 @@ using System.Text;
 
 namespace CustomerLibrary.Common.Helpers
 {
-    public class DbHelper
+    public class DbHelper : IConnectionDbInfo
     {
 
         private string _USER;
@@ -94,7 +93,7 @@ namespace CustomerLibrary.Common.Helpers
                     {
                         // Map data from the returned object to class properties
                         _USER = result.DBUSER;
-                        _PASSWORD = Encrypt(HexadecimalEncoding.FromHexString(result.DBPASSWORD.ToString()));
+                        _PASSWORD = Encrypt(FromHexString(result.DBPASSWORD.ToString()));
 
                         _SERVER = result.SERVERNAME;
                         _DATABASE = result.DATABASENAME;

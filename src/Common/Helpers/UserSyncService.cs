@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using ImsPosLibraryCore.Models;
+using CustomerLibrary.Common.Models;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

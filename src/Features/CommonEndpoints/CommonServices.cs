@@ -2,7 +2,6 @@ using CustomerLibrary.Common.Helpers;
 using CustomerLibrary.Common.Models;
 using CustomerLibrary.Domain.Entity;
 using CustomerLibrary.Features.Customers;
-using CustomerLibrary.Services.Interface;
 using Dapper;
 using ImsPosLibraryCore.Models;
 using System.Collections.Generic;

@@ -2,16 +2,13 @@ using CustomerLibrary.Common;
 using CustomerLibrary.Common.Helpers;
 using CustomerLibrary.Common.Models;
 using CustomerLibrary.Domain.Entity;
-using CustomerLibrary.Queries;
 using CustomerLibrary.Services;
 using Dapper;
 using ImsPosLibraryCore.Models;
 using Newtonsoft.Json;
 using System.Data.SqlClient;
-using static CustomerLibrary.Queries.Customers;
 using System.Text.Json;
 using System.Linq;
-using CustomerLibrary.Features.Customers.Requests;
 
 namespace CustomerLibrary.Features.Customers
 {

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using CustomerLibrary.Common.Helpers;
-using CustomerLibrary.Common.Interface;
 using CustomerLibrary.Common.Models;
-using CustomerLibrary.Common.SqlProcHelpers;
 using CustomerLibrary.Domain.Entity;
+using CustomerLibrary.Services;
 using Dapper;
 using ImsPosLibraryCore.Models;
 using ClosedXML.Excel;
-using CustomerLibrary.Features.Common;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using GrpcCacheClientHelper.Abstractions;
@@ -119,7 +117,7 @@ namespace CustomerLibrary.Features.Customers
                         // Customers always pass this check.
                         if (saveObj.customerPartyAccount?.pType != "V" || saveObj.AdditionalInfo.isCommon != 0)
                         {
-                            var membershipResult = await SaveMembership(con, tran, saveObj, saveMem, conUser, terminal);
+                            var membershipResult = await SaveMembership(con, tran, saveObj, saveMem, terminal, conUser);
                             if (membershipResult.status != "ok") return membershipResult;
                             if (conUser.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null)
                             {

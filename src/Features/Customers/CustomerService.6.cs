@@ -1,16 +1,9 @@
 using System.Data;
 using System.Data.SqlClient;
 using ClosedXML.Excel;
-using CustomerLibrary.Common.CommonLogic;
 using CustomerLibrary.Common.Models;
 using CustomerLibrary.Domain.Entity;
-using CustomerLibrary.Features.AccountSetup;
 using Dapper;
-using ERPServer.Common.Helpers.Cached;
-using Grpc.Core;
-using ImsPosLibraryCore.Core.Utilities.Models;
-using ImsPosLibraryCore.Models.Customer.ERP_Request_Format;
-using ImsPosLibraryCore.Models.Customer.Response_Format;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;

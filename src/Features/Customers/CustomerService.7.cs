@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Configuration;
-using CustomerLibrary.Common.DataAccess;
 using ClosedXML.Excel;
 using Dapper;
 

@@ -6,16 +6,12 @@ using Dapper;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using ImsPosLibraryCore.Models;
-using CustomerLibrary.Common.Interfaces;
-using ERPServer.DataAccess.Helpers;
 using System.Net.Http;
 using Newtonsoft.Json;
 using ClosedXML.Excel;
 using GrpcCacheClientHelper;
 using System;
-using ImsPosLibraryCore.Core;
 using Microsoft.CSharp;
-using ImsPosLibraryCore.DataAccessLayer;
 
 namespace CustomerLibrary.Features.Customers
 {

@@ -57,7 +57,7 @@ public class LedgerGroupService : ILedgerGroupService
         }
     }
 
-    public async Task<ImsPosLibraryCore.Models.FunctionResponse> GetAccountGroup(string path = null)
+    public async Task<FunctionResponse> GetAccountGroup(string path = null)
     {
         using (IDbConnection con = new SqlConnection(DbHelper.SqlConnectionString))
         {
@@ -66,7 +66,7 @@ public class LedgerGroupService : ILedgerGroupService
                 IEnumerable<Account> result;
                 var query = GetAccountGroupQuery(path);
                 result = await con.QueryAsync<Account>(query, new { path }, commandTimeout: DbHelper.settings.QueryTimeout);
-                return new ImsPosLibraryCore.Models.FunctionResponse
+                return new FunctionResponse
                 {
                     result = result,
                     status = "ok",
@@ -74,7 +74,7 @@ public class LedgerGroupService : ILedgerGroupService
             }
             catch (Exception ex)
             {
-                return new ImsPosLibraryCore.Models.FunctionResponse
+                return new FunctionResponse
                 {
                     result = ex.Message,
                     status = "error"

@@ -1,6 +1,7 @@
 using ImsPosLibraryCore.Models;
 using CustomerLibrary.Common.Abstracts;
 using CustomerLibrary.Common.Models;
+using CustomerLibrary.Common.Helpers;
 using CustomerLibrary.Features.Customers;
 using ImsPosLibraryCore.BusinessModels;
 using System.Text.Json;

@@ -4,7 +4,6 @@ using CustomerLibrary.Common.Helpers;
 using Dapper;
 using ImsPosLibraryCore.Models;
 using System.Data;
-using CustomerLibrary.Filters;
 using ERPServer.DataAccess.QueryHelper;
 using System.Data.SqlClient;
 using CustomerLibrary.Features.Customers;

@@ -1,6 +1,5 @@
 using CustomerLibrary.Common;
 using CustomerLibrary.Common.Models;
-using CustomerLibrary.Features.CommonEndpoints.Fetched;
 using MediatR;
 
 namespace CustomerLibrary.Features.CommonEndpoints.Fetch

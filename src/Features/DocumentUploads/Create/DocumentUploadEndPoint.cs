@@ -5,11 +5,9 @@ using System.Linq;
 using Asp.Versioning;
 using Asp.Versioning.Builder;
 using CustomerLibrary.Common.Abstracts;
-using CustomerLibrary.Common.Entities;
 using CustomerLibrary.Common.Models;
 using CustomerLibrary.Domain.Entity;
 using Dapper;
-using ImsPosLibraryCore.DataAccessLayer;
 
 using MediatR;
 using Microsoft.AspNetCore.Builder;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Asp.Versioning.Builder;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
-using ERPServer.Utility;
 
 namespace CustomerLibrary.Features.SubLedgerGroups.Create;
 
@@ -22,7 +21,7 @@ public class CreateSubLedgerGroup():EndPointModuleBase("api/v{apiVersion:apiVers
     {
         // The whole FunctionRequest wrapper is bound from the JSON body and passed through
         // unchanged to the service.
-        app.MapPost("api/v{apiVersion:apiVersion}/saveNewSubLedger", async (ISender sender, ImsPosLibraryCore.Models.FunctionRequest<SubLedgerGroup> saveObject) =>
+        app.MapPost("api/v{apiVersion:apiVersion}/saveNewSubLedger", async (ISender sender, FunctionRequest<SubLedgerGroup> saveObject) =>
             {
                 try
                 {
@@ -48,7 +47,7 @@ public class CreateSubLedgerGroup():EndPointModuleBase("api/v{apiVersion:apiVers
         .MapToApiVersion(1);
     }
 
-    public record CreateSubLedgerGroupCommand(ImsPosLibraryCore.Models.FunctionRequest<SubLedgerGroup> saveObject) : IRequest<Result<FunctionResponse>>;
+    public record CreateSubLedgerGroupCommand(FunctionRequest<SubLedgerGroup> saveObject) : IRequest<Result<FunctionResponse>>;
 
     /// <summary>
     /// Unlike the fetch handlers, exceptions are not turned into failed results here; they

@@ -1,0 +1,9 @@
+using CustomerLibrary.Common.Models;
+
+namespace CustomerLibrary.Common.Helpers
+{
+    public interface IUserSyncService
+    {
+        Task<FunctionResponse> UserSync(ConnectingUser conUser, object saveData);
+    }
+}
