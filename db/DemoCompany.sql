@@ -1,0 +1,49 @@
+-- The company database, in its plainest working form: only the tables and columns the module uses.
+CREATE TABLE COMPANY (
+    COMPANYID VARCHAR(50) NOT NULL PRIMARY KEY,
+    NAME NVARCHAR(200) NOT NULL,
+    INITIAL VARCHAR(10) NOT NULL,
+    PHISCALID VARCHAR(20) NOT NULL
+);
+GO
+CREATE TABLE SETTING (
+    EnableMultiCompany BIT NOT NULL DEFAULT 0,
+    EnableWasteMgtFeatures INT NOT NULL DEFAULT 0,
+    AUTOCUSCODE INT NOT NULL DEFAULT 0,
+    AUTOSUPCODE INT NOT NULL DEFAULT 0,
+    AUTOACCODE INT NOT NULL DEFAULT 0,
+    AUTOMEMCODE INT NOT NULL DEFAULT 0,
+    DIVISIONWISEACLISTING INT NOT NULL DEFAULT 0,
+    DivisionWiseCustomerListing INT NOT NULL DEFAULT 0,
+    EnableDocumentUploadInParty INT NOT NULL DEFAULT 0,
+    AdditionalInfoCompulsoryInPartyMaster INT NOT NULL DEFAULT 0,
+    EnableShippingAddress INT NOT NULL DEFAULT 0,
+    enableOnlinePayment INT NOT NULL DEFAULT 0,
+    ENABLESALES_TARGET INT NOT NULL DEFAULT 0,
+    ENABLE_LOYALTY_APP INT NOT NULL DEFAULT 0,
+    EnableCentralMasterCreation INT NOT NULL DEFAULT 0,
+    EnableDuplicateVATforParty INT NOT NULL DEFAULT 0,
+    AllowDuplicateCustomerMobileNo INT NOT NULL DEFAULT 0,
+    EnabledPathBasedMasterSearch INT NOT NULL DEFAULT 0,
+    MembershipExpiryPeriod DECIMAL(18, 2) NOT NULL DEFAULT 1,
+    QueryTimeout INT NOT NULL DEFAULT 30,
+    EnableTrnWiseEmailingFeatures BIT NOT NULL DEFAULT 0,
+    DisableCustomerMobileNoValidation BIT NOT NULL DEFAULT 0,
+    CompulsoryMobileNoInput BIT NOT NULL DEFAULT 0,
+    enableWebTerminal BIT NOT NULL DEFAULT 0,
+    CentralDb VARCHAR(100) NULL,
+    CompanyType VARCHAR(10) NULL,
+    SundryDebtors VARCHAR(25) NULL,
+    SundryCreditors VARCHAR(25) NULL
+);
+GO
+CREATE TABLE USERPROFILES (
+    UNAME VARCHAR(50) NOT NULL PRIMARY KEY,
+    DIVISION VARCHAR(10) NULL,
+    ISMAIN INT NOT NULL DEFAULT 0
+);
+GO
+INSERT INTO COMPANY (COMPANYID, NAME, INITIAL, PHISCALID) VALUES ('DEMO', 'Demo Company', 'HO', '82/83');
+INSERT INTO SETTING (CompanyType, SundryDebtors, SundryCreditors) VALUES ('B2C', 'AS01002', 'LB01002');
+INSERT INTO USERPROFILES (UNAME, DIVISION, ISMAIN) VALUES ('admin', 'HO', 1);
+GO

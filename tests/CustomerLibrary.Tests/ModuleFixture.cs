@@ -1,0 +1,75 @@
+using System.Data.SqlClient;
+using Dapper;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using SqlServerStandIn;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CustomerLibrary.Tests;
+
+/// <summary>
+/// The SQL Server stand-in on a free port with fresh databases from db/, and host/ pointed at it.
+/// </summary>
+public sealed class ModuleFixture : WebApplicationFactory<Program>
+{
+    public static readonly string Root = FindRoot();
+    readonly string _work = Path.Combine(Path.GetTempPath(), "customerlibrary-tests-" + Guid.NewGuid().ToString("N"));
+    readonly TdsServer _sql;
+
+    public string CompanyDb { get; }
+
+    public ModuleFixture()
+    {
+        _sql = TdsServer.Start(0, Path.Combine(_work, "data"), [Path.Combine(Root, "db", "MasterDb.sql"), Path.Combine(Root, "db", "DemoCompany.sql")]);
+        var server = $"127.0.0.1,{_sql.Port}";
+        using (var master = new SqlConnection($"Data Source={server};Initial Catalog=MasterDb;User ID=sa;Password=;Encrypt=false"))
+        {
+            master.Execute("UPDATE COMPANY_DATABASE_INFO SET SERVERNAME = @server", new { server });
+        }
+        CompanyDb = $"Data Source={server};Initial Catalog=DemoCompany;User ID=sa;Password=;Encrypt=false";
+        var contentRoot = Path.Combine(_work, "host");
+        Directory.CreateDirectory(contentRoot);
+        File.Copy(Path.Combine(Root, "host", "appsettings.json"), Path.Combine(contentRoot, "appsettings.json"));
+        File.WriteAllText(Path.Combine(contentRoot, "DbConnection.txt"), $"{{\"SERVER\":\"{server}\",\"DATABASE\":\"MasterDb\",\"USER\":\"sa\",\"PASSWORD\":\"\"}}");
+        ContentRoot = contentRoot;
+    }
+
+    string ContentRoot { get; }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseContentRoot(ContentRoot).UseEnvironment("Development");
+    }
+
+    /// <summary>Runs SQL on the company database, as a test's own setup.</summary>
+    public int Sql(string sql, object? param = null)
+    {
+        using var con = new SqlConnection(CompanyDb);
+        return con.Execute(sql, param);
+    }
+
+    public T Scalar<T>(string sql, object? param = null)
+    {
+        using var con = new SqlConnection(CompanyDb);
+        return con.ExecuteScalar<T>(sql, param);
+    }
+
+    static string FindRoot()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "CustomerLibrary.slnx"))) dir = Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        _sql.Dispose();
+        SqlConnection.ClearAllPools();
+        try { Directory.Delete(_work, true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("module")]
+public class ModuleCollection : ICollectionFixture<ModuleFixture>;
