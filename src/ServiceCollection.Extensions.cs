@@ -23,6 +23,7 @@ namespace CustomerLibrary
                 typeof(DistrictQuery),
                 typeof(ContractPriceListQuery),
                 typeof(SalesmanListQuery),
+                typeof(DuplicateVatNoQuery),
                 typeof(PartyCategoryQuery),
                 typeof(SavePartyCategoryQuery)
             };

@@ -1,4 +1,6 @@
 using System.Data.SqlClient;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Dapper;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -40,6 +42,14 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseContentRoot(ContentRoot).UseEnvironment("Development");
+    }
+
+    public async Task<JsonElement> Get(string url) => await CreateClient().GetFromJsonAsync<JsonElement>(url);
+
+    public async Task<JsonElement> Post(string url, object? body)
+    {
+        var response = await CreateClient().PostAsJsonAsync(url, body);
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     /// <summary>Runs SQL on the company database, as a test's own setup.</summary>

@@ -129,6 +129,20 @@ namespace CustomerLibrary.Features.CommonEndpoints.Fetch
 
                     
 
+                case "checkDuplicatevatno":
+                    group.MapGet("api/v{apiVersion:apiVersion}/" + route,
+                        async (ISender sender, string vatno) =>
+                        {
+                            var result = await sender.Send(new DuplicateVatNoQuery(vatno));
+                            return result.IsSuccess
+                                ? Results.Ok(result.Value)
+                                : HandleError(result);
+                        })
+                        .WithApiVersionSet(apiVersionSet)
+                        .WithTags(tag)
+                        .MapToApiVersion(1);
+                    break;
+
                 case "getSalesmanList":
                     group.MapGet("api/v{apiVersion:apiVersion}/" + route,
                         async (ISender sender, string division) =>
