@@ -34,7 +34,8 @@ CREATE TABLE SETTING (
     CentralDb VARCHAR(100) NULL,
     CompanyType VARCHAR(10) NULL,
     SundryDebtors VARCHAR(25) NULL,
-    SundryCreditors VARCHAR(25) NULL
+    SundryCreditors VARCHAR(25) NULL,
+    SaveSalesTranBaseUrl VARCHAR(200) NULL
 );
 GO
 CREATE TABLE USERPROFILES (
@@ -186,8 +187,108 @@ CREATE TABLE RMD_ACLIST (
     HASTRANSACTION INT NULL
 );
 GO
+CREATE TABLE RMD_SEQUENCES (
+    VNAME VARCHAR(50) NOT NULL,
+    [AUTO] INT NULL,
+    [Start] INT NULL,
+    CurNo INT NOT NULL,
+    DIVISION VARCHAR(10) NULL,
+    PhiscalID VARCHAR(20) NULL,
+    DIV VARCHAR(10) NULL
+);
+GO
+CREATE TABLE RMD_SUBLEDGER_ACLIST (
+    SL_ACID VARCHAR(25) NOT NULL PRIMARY KEY,
+    SL_ACNAME NVARCHAR(200) NULL,
+    PANNO VARCHAR(50) NULL,
+    STAMP FLOAT NULL,
+    HASMAINGROUP INT NULL,
+    MainLedgerId VARCHAR(25) NULL,
+    ISACTIVE INT NOT NULL DEFAULT 1
+);
+GO
+-- Ledger transactions: one row per debit or credit posted to an account (and sub-ledger).
+CREATE TABLE RMD_TRNTRAN (
+    VCHRNO VARCHAR(50) NOT NULL,
+    A_ACID VARCHAR(25) NOT NULL,
+    SL_ACID VARCHAR(25) NULL,
+    DRAMNT DECIMAL(18, 2) NULL,
+    CRAMNT DECIMAL(18, 2) NULL,
+    PhiscalID VARCHAR(20) NULL
+);
+GO
+CREATE TABLE MEMBERSHIP (
+    MEMID VARCHAR(25) NOT NULL PRIMARY KEY,
+    FNAME NVARCHAR(200) NULL,
+    LNAME NVARCHAR(100) NULL,
+    P_STREET NVARCHAR(500) NULL,
+    T_STREET NVARCHAR(500) NULL,
+    PANNO VARCHAR(50) NULL,
+    PHONE VARCHAR(50) NULL,
+    MOBILE VARCHAR(50) NULL,
+    EMAIL VARCHAR(200) NULL,
+    STAMP FLOAT NULL,
+    REGMOBILE VARCHAR(50) NULL,
+    ACCOUNT VARCHAR(25) NULL,
+    ISMEMBER INT NULL,
+    SCHEMEID VARCHAR(25) NULL,
+    ACTIVATE INT NULL,
+    ISACTIVE INT NOT NULL DEFAULT 1,
+    CustAccount VARCHAR(25) NULL,
+    REG_DATE DATETIME NULL,
+    EDATE DATETIME NULL,
+    VALIDITY DATETIME NULL,
+    GENDER VARCHAR(10) NULL,
+    DOB DATETIME NULL,
+    WAD DATETIME NULL,
+    OFFICE NVARCHAR(200) NULL,
+    BARCODE VARCHAR(50) NULL,
+    DEG NVARCHAR(100) NULL,
+    CNO VARCHAR(50) NULL,
+    HasLedger INT NULL,
+    DIV VARCHAR(200) NULL,
+    CustomerType VARCHAR(50) NULL,
+    SALESMANID VARCHAR(25) NULL,
+    CATEGORY VARCHAR(60) NULL,
+    trnUser VARCHAR(50) NULL,
+    Origin VARCHAR(50) NULL
+);
+GO
+-- An account's main group (its ACTYPE account) and the three groups above it.
+CREATE VIEW VW_ACOUNT_HIERARCHY AS
+SELECT A.ACID, M.ACNAME AS [A/C MAIN GROUP], G3.ACNAME AS [A/C GROUP A], G2.ACNAME AS [A/C GROUP B], G1.ACNAME AS [A/C GROUP C]
+FROM RMD_ACLIST A
+LEFT JOIN RMD_ACLIST M ON M.ACID = A.ACTYPE
+LEFT JOIN RMD_ACLIST G1 ON G1.ACID = A.PARENT
+LEFT JOIN RMD_ACLIST G2 ON G2.ACID = G1.PARENT
+LEFT JOIN RMD_ACLIST G3 ON G3.ACID = G2.PARENT
+WHERE A.TYPE = 'A';
+GO
+-- The accounts below @path in the account tree (acidPath lists every account from the root down).
+CREATE FUNCTION dbo.TreeExpandFunction_Account (@path VARCHAR(25), @accountType VARCHAR(20), @level INT, @showLedger INT, @showInactive INT, @party INT)
+RETURNS TABLE
+AS
+RETURN (
+    SELECT ACID, TYPE FROM RMD_ACLIST WHERE '\' + acidPath LIKE '%\' + @path + '\%' AND ACID <> @path
+);
+GO
 INSERT INTO COMPANY (COMPANYID, NAME, INITIAL, PHISCALID) VALUES ('DEMO', 'Demo Company', 'HO', '82/83');
-INSERT INTO SETTING (CompanyType, SundryDebtors, SundryCreditors) VALUES ('B2C', 'AS01002', 'LB01002');
+INSERT INTO SETTING (CompanyType, SundryDebtors, SundryCreditors, SaveSalesTranBaseUrl) VALUES ('B2C', 'AS01002', 'LB01002', 'http://127.0.0.1:5090/');
 INSERT INTO USERPROFILES (UNAME, DIVISION, ISMAIN) VALUES ('admin', 'HO', 1);
 INSERT INTO DIVISION (INITIAL, NAME, COMID, MAIN) VALUES ('HO', 'Head Office', 'DEMO', 1);
+GO
+-- The base account groups: the roots, the main groups, and the sundry debtors and creditors.
+INSERT INTO RMD_ACLIST (ACID, ACNAME, PARENT, TYPE, ACTYPE, acidPath, isBasicAc) VALUES
+('AC', 'Chart of Accounts', NULL, 'G', NULL, 'AC\', 1),
+('BS', 'Balance Sheet', NULL, 'G', NULL, 'BS\', 1),
+('PL', 'Profit and Loss', NULL, 'G', NULL, 'PL\', 1),
+('TD', 'Trading', NULL, 'G', NULL, 'TD\', 1),
+('AT', 'Assets', 'BS', 'G', 'AT', 'BS\AT\', 1),
+('LB', 'Liabilities', 'BS', 'G', 'LB', 'BS\LB\', 1),
+('IN', 'Income', 'PL', 'G', 'IN', 'PL\IN\', 1),
+('EX', 'Expenses', 'PL', 'G', 'EX', 'PL\EX\', 1),
+('PA', 'Parties', 'AC', 'G', 'PA', 'AC\PA\', 1),
+('AS01002', 'Sundry Debtors', 'AT', 'G', 'AT', 'BS\AT\AS01002\', 1),
+('LB01001', 'Capital Account', 'LB', 'G', 'LB', 'BS\LB\LB01001\', 1),
+('LB01002', 'Sundry Creditors', 'LB', 'G', 'LB', 'BS\LB\LB01002\', 1);
 GO

@@ -369,6 +369,7 @@ public static class TSql
         r = RewriteTop(r);
         r = RewriteOuterApply(r);
         r = RewriteSelectInto(r);
+        r = NameColumnsAsWritten(r);
         if (r.Count > 1 && r[0].Is("CREATE") && r[1].Is("TABLE")) r = RewriteCreateTable(r);
         return r;
     }
@@ -498,6 +499,32 @@ public static class TSql
             i--;
         }
         return s;
+    }
+
+    /// <summary>
+    /// SQL Server names a result column as the query writes it (SELECT acid gives "acid"); SQLite
+    /// gives the table's spelling, so bare column references of the outer select list get an alias.
+    /// </summary>
+    static List<Tok> NameColumnsAsWritten(List<Tok> s)
+    {
+        int select = s[0].Is("SELECT") ? 0 : s[0].Is("WITH") || (s[0].Is("CREATE") && s.Count > 1 && s[1].Is("VIEW")) ? FindTopLevel(s, "SELECT") : -1;
+        if (select < 0) return s;
+        int from = FindTopLevel(s, "FROM", select);
+        int end = from < 0 ? s.Count : from;
+        int start = select + 1;
+        if (start < end && (s[start].Is("DISTINCT") || s[start].Is("ALL"))) start++;
+        var items = SplitCommas(s.GetRange(start, end - start));
+        var r = s.Take(start).ToList();
+        for (int i = 0; i < items.Count; i++)
+        {
+            if (i > 0) r.Add(new Tok(TokKind.Sym, ","));
+            var item = items[i];
+            r.AddRange(item);
+            bool bare = (item.Count == 1 || (item.Count == 3 && item[1].Is("."))) && item[^1].Kind == TokKind.Word && !item[^1].Is("*");
+            if (bare) { r.Add(new Tok(TokKind.Word, "AS")); r.Add(new Tok(TokKind.Quoted, item[^1].Text)); }
+        }
+        r.AddRange(s.Skip(end));
+        return r;
     }
 
     /// <summary>[WITH ...] SELECT ... INTO t FROM ...: CREATE [TEMP] TABLE t AS [WITH ...] SELECT ... FROM ...</summary>

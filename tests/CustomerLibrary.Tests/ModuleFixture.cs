@@ -4,6 +4,8 @@ using System.Text.Json;
 using Dapper;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Builder;
+using ServicesStandIn;
 using SqlServerStandIn;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,13 +13,18 @@ using SqlServerStandIn;
 namespace CustomerLibrary.Tests;
 
 /// <summary>
-/// The SQL Server stand-in on a free port with fresh databases from db/, and host/ pointed at it.
+/// The SQL Server stand-in on a free port with fresh databases from db/, the other servers' stand-in
+/// on another, and host/ pointed at both.
 /// </summary>
 public sealed class ModuleFixture : WebApplicationFactory<Program>
 {
     public static readonly string Root = FindRoot();
     readonly string _work = Path.Combine(Path.GetTempPath(), "customerlibrary-tests-" + Guid.NewGuid().ToString("N"));
     readonly TdsServer _sql;
+    readonly WebApplication _servers;
+
+    /// <summary>The other servers' stand-in, for reading back what the module sent it.</summary>
+    public HttpClient Servers { get; }
 
     public string CompanyDb { get; }
 
@@ -30,6 +37,10 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
             master.Execute("UPDATE COMPANY_DATABASE_INFO SET SERVERNAME = @server", new { server });
         }
         CompanyDb = $"Data Source={server};Initial Catalog=DemoCompany;User ID=sa;Password=;Encrypt=false";
+        _servers = OtherServers.Build(["--urls", "http://127.0.0.1:0"]);
+        _servers.StartAsync().GetAwaiter().GetResult();
+        Servers = new HttpClient { BaseAddress = new Uri(_servers.Urls.First() + "/") };
+        Sql("UPDATE SETTING SET SaveSalesTranBaseUrl = @url", new { url = Servers.BaseAddress!.ToString() });
         var contentRoot = Path.Combine(_work, "host");
         Directory.CreateDirectory(contentRoot);
         File.Copy(Path.Combine(Root, "host", "appsettings.json"), Path.Combine(contentRoot, "appsettings.json"));
@@ -59,6 +70,18 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         return con.Execute(sql, param);
     }
 
+    /// <summary>Waits for what the module sends after answering (sync posts, cache writes).</summary>
+    public static async Task<T> Eventually<T>(Func<Task<T?>> probe)
+    {
+        for (int i = 0; i < 50; i++)
+        {
+            var value = await probe();
+            if (value != null) return value;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("nothing arrived");
+    }
+
     public T Scalar<T>(string sql, object? param = null)
     {
         using var con = new SqlConnection(CompanyDb);
@@ -75,6 +98,7 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
+        _servers.StopAsync().GetAwaiter().GetResult();
         _sql.Dispose();
         SqlConnection.ClearAllPools();
         try { Directory.Delete(_work, true); } catch (IOException) { }
