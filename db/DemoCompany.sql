@@ -272,6 +272,12 @@ RETURN (
     SELECT ACID, TYPE FROM RMD_ACLIST WHERE '\' + acidPath LIKE '%\' + @path + '\%' AND ACID <> @path
 );
 GO
+CREATE TABLE PO_TermsAndConditions (
+    ID INT NOT NULL PRIMARY KEY,
+    Label NVARCHAR(200) NOT NULL,
+    TermsAndConditions NVARCHAR(MAX) NULL
+);
+GO
 INSERT INTO COMPANY (COMPANYID, NAME, INITIAL, PHISCALID) VALUES ('DEMO', 'Demo Company', 'HO', '82/83');
 INSERT INTO SETTING (CompanyType, SundryDebtors, SundryCreditors, SaveSalesTranBaseUrl) VALUES ('B2C', 'AS01002', 'LB01002', 'http://127.0.0.1:5090/');
 INSERT INTO USERPROFILES (UNAME, DIVISION, ISMAIN) VALUES ('admin', 'HO', 1);

@@ -14,7 +14,7 @@ namespace CustomerLibrary.Tests;
 
 /// <summary>
 /// The SQL Server stand-in on a free port with fresh databases from db/, the other servers' stand-in
-/// on another, and host/ pointed at both.
+/// on another, a redis-server of its own on a third, and host/ pointed at them.
 /// </summary>
 public sealed class ModuleFixture : WebApplicationFactory<Program>
 {
@@ -22,6 +22,9 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
     readonly string _work = Path.Combine(Path.GetTempPath(), "customerlibrary-tests-" + Guid.NewGuid().ToString("N"));
     readonly TdsServer _sql;
     readonly WebApplication _servers;
+    readonly System.Diagnostics.Process _redis;
+
+    public string Redis { get; }
 
     /// <summary>The other servers' stand-in, for reading back what the module sent it.</summary>
     public HttpClient Servers { get; }
@@ -41,9 +44,13 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         _servers.StartAsync().GetAwaiter().GetResult();
         Servers = new HttpClient { BaseAddress = new Uri(_servers.Urls.First() + "/") };
         Sql("UPDATE SETTING SET SaveSalesTranBaseUrl = @url", new { url = Servers.BaseAddress!.ToString() });
+        Redis = $"127.0.0.1:{FreePort()}";
+        _redis = System.Diagnostics.Process.Start("redis-server", ["--bind", "127.0.0.1", "--port", Redis.Split(':')[1], "--save", "", "--appendonly", "no"])!;
         var contentRoot = Path.Combine(_work, "host");
         Directory.CreateDirectory(contentRoot);
-        File.Copy(Path.Combine(Root, "host", "appsettings.json"), Path.Combine(contentRoot, "appsettings.json"));
+        var settings = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "host", "appsettings.json")))!;
+        settings["OutboxSettings"]!["RedisConnectionString"] = Redis;
+        File.WriteAllText(Path.Combine(contentRoot, "appsettings.json"), settings.ToJsonString());
         File.WriteAllText(Path.Combine(contentRoot, "DbConnection.txt"), $"{{\"SERVER\":\"{server}\",\"DATABASE\":\"MasterDb\",\"USER\":\"sa\",\"PASSWORD\":\"\"}}");
         ContentRoot = contentRoot;
     }
@@ -88,6 +95,15 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         return con.ExecuteScalar<T>(sql, param);
     }
 
+    static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     static string FindRoot()
     {
         var dir = AppContext.BaseDirectory;
@@ -100,6 +116,7 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         base.Dispose(disposing);
         _servers.StopAsync().GetAwaiter().GetResult();
         _sql.Dispose();
+        _redis.Kill();
         SqlConnection.ClearAllPools();
         try { Directory.Delete(_work, true); } catch (IOException) { }
     }

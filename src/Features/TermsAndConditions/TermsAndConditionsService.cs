@@ -193,7 +193,7 @@ public class TermsAndConditionsService : ITermsAndConditionsService
 
                 // Reads must follow the result-set order of the generated query: the total count
                 // first, then the page rows.
-                using var multi = await con.QueryMultipleAsync(query, new { q.maxResultCount, countQuery });
+                using var multi = await con.QueryMultipleAsync(query, new { q.maxResultCount, filterValue = countQuery });
                 int totalCount = multi.ReadFirstOrDefault<int>();
                 var items = multi.Read();
 
