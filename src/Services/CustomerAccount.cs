@@ -60,7 +60,7 @@ namespace CustomerLibrary.Services
 
                 //return if details alrady exist
 
-                if (!string.IsNullOrEmpty(tran.Connection.ExecuteScalar<string>("SELECT TOP 1 ACID FROM RMD_ACLIST WHERE ACID = @acid AND PTYPE = 'A'", new { acid = saveObj.acid }, tran)))
+                if (mode.ToLower() == "add" && !string.IsNullOrEmpty(tran.Connection.ExecuteScalar<string>("SELECT TOP 1 ACID FROM RMD_ACLIST WHERE ACID = @acid AND PTYPE = 'A'", new { acid = saveObj.acid }, tran)))
                     return 0;
 
 
@@ -336,7 +336,7 @@ namespace CustomerLibrary.Services
                         district = adObj.district,
                         is_overseas_party = adObj.isOverSeasCustomer,
                         cType = saveObj.cType,
-                        area_id = adObj.area,
+                        area_id = saveObj.areaId ?? adObj.area,
                         initial = saveObj.initial,
                         pcl = saveObj.pcl,
                         edate = DateTime.Now,
@@ -358,7 +358,7 @@ namespace CustomerLibrary.Services
                     }, tran);
 
                 //update sequence
-                if (saveObject.acid == null)
+                if (string.IsNullOrEmpty(saveObject.acid))
                 {
                     // The sequence advances only when the ACID was generated, and only after a
                     // successful MERGE, so a failed save reuses the same number.

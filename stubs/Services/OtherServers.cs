@@ -1,5 +1,5 @@
 // Stand-in for the other servers this module calls over HTTP: the branch sync server, which keeps
-// the parties and users posted to it. Start: dotnet run --project stubs/Services -- --urls http://127.0.0.1:5090
+// the parties and users posted to it, and the loyalty app, which numbers new members. Start: dotnet run --project stubs/Services -- --urls http://127.0.0.1:5090
 using System.Collections.Concurrent;
 using System.Text.Json;
 
@@ -30,6 +30,10 @@ public static class OtherServers
             return Results.Ok(new { status = "ok", result = users.Count });
         });
         app.MapGet("/api/syncedUsers", () => users.ToArray());
+
+        // Loyalty app: every new member gets the next number of its own sequence.
+        int members = 0;
+        app.MapPost("/api/loyalty/newMember", (JsonElement member) => Results.Ok(new { status = "ok", result = "LM" + Interlocked.Increment(ref members) }));
 
         return app;
     }

@@ -115,7 +115,7 @@ public sealed class Session(Databases databases) : IDisposable
             values.Add((name, Values.ReadParameter(r)));
         }
         procedure = procedure?.Split('.')[^1].Trim('[', ']');
-        if (procedure == null && procId != 10) throw new IOException("unsupported RPC " + procId);
+        if (procedure == null && procId != 10) throw new NotSupportedException("unsupported RPC " + procId);
         var parameters = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         if (procedure == null)
         {
@@ -318,8 +318,18 @@ public static class Values
                     if (!text) return data;
                     return type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data);
                 }
+            case 0x63: case 0x23: case 0x22:
+                {
+                    // NTEXT (long statements of sp_executesql), TEXT, IMAGE: 4-byte lengths.
+                    r.Int32();
+                    if (type != 0x22) r.Bytes(5);
+                    int len = r.Int32();
+                    if (len == -1) return null;
+                    var data = r.Bytes(len);
+                    return type == 0x63 ? Encoding.Unicode.GetString(data) : type == 0x23 ? Encoding.Latin1.GetString(data) : data;
+                }
             default:
-                throw new IOException($"unsupported parameter type 0x{type:X2}");
+                throw new NotSupportedException($"unsupported parameter type 0x{type:X2}");
         }
     }
 

@@ -187,6 +187,11 @@ public static class TSql
         if (first.Is("EXEC") || first.Is("EXECUTE")) return [CompileExec(s.Skip(1).ToList())];
         if (first.Kind == TokKind.Word && s.Count == 1 && isProcedure(first.Text)) return [new ExecStep(first.Text, [])];
         if (first.Is("MERGE")) return [CompileMerge(s, function)];
+        if (first.Is("CREATE") && s.Count > 1 && s[1].Is("TABLE"))
+        {
+            var table = Rewrite(s, function);
+            return [new SqlStep([Render(table), .. DateTriggers(table)], [], false)];
+        }
         return [Sql(Rewrite(s, function), IsDml(s))];
     }
 
@@ -598,6 +603,27 @@ public static class TSql
         }
         r.AddRange(s.Skip(close));
         return r;
+    }
+
+    /// <summary>
+    /// SQL Server stores a datetime, whatever text it was given; SQLite keeps the text. Triggers bring
+    /// every value written to a date column to one form, so equal dates compare equal.
+    /// </summary>
+    static IEnumerable<string> DateTriggers(List<Tok> table)
+    {
+        int open = table.FindIndex(t => t.Is("("));
+        var name = Render([table[open - 1]]);
+        foreach (var def in SplitCommas(table.GetRange(open + 1, MatchingParen(table, open) - open - 1)))
+        {
+            if (def.Count < 2 || !(def[1].Is("DATETIME") || def[1].Is("DATE") || def[1].Is("SMALLDATETIME") || def[1].Is("DATETIME2"))) continue;
+            var col = Render([def[0]]);
+            var set = $"BEGIN UPDATE {name} SET {col} = CONVERT('{def[1].Text}', NEW.{col}) WHERE rowid = NEW.rowid; END";
+            foreach (var (when, on) in new[] { ("insert", "INSERT"), ("update", $"UPDATE OF {col}") })
+            {
+                var trigger = Render([new Tok(TokKind.Quoted, $"{table[open - 1].Text}.{def[0].Text}.{when}")]);
+                yield return $"CREATE TRIGGER {trigger} AFTER {on} ON {name} FOR EACH ROW WHEN NEW.{col} IS NOT NULL {set}";
+            }
+        }
     }
 
     /// <summary>

@@ -71,6 +71,10 @@ public sealed class TdsServer : IDisposable
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("SQL Server stand-in closed a connection: " + e);
+            }
         }
     }
 

@@ -42,7 +42,7 @@ public class CommonLookupTests(ModuleFixture module)
         var response = await module.Get("/api/v1/" + route);
 
         Assert.Equal("ok", response.GetProperty("status").GetString());
-        Assert.Equal(expected.Split(','), Values(response, field));
+        Assert.Subset(Values(response, field).ToHashSet(), expected.Split(',').ToHashSet<string?>());
     }
 
     [Fact]

@@ -43,7 +43,11 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         _servers = OtherServers.Build(["--urls", "http://127.0.0.1:0"]);
         _servers.StartAsync().GetAwaiter().GetResult();
         Servers = new HttpClient { BaseAddress = new Uri(_servers.Urls.First() + "/") };
-        Sql("UPDATE SETTING SET SaveSalesTranBaseUrl = @url", new { url = Servers.BaseAddress!.ToString() });
+        Sql("UPDATE SETTING SET SaveSalesTranBaseUrl = @url, LoyaltySyncInfo = @loyalty", new
+        {
+            url = Servers.BaseAddress!.ToString(),
+            loyalty = JsonSerializer.Serialize(new { NewMemberEndPoint = Servers.BaseAddress + "api/loyalty/newMember" })
+        });
         Redis = $"127.0.0.1:{FreePort()}";
         _redis = System.Diagnostics.Process.Start("redis-server", ["--bind", "127.0.0.1", "--port", Redis.Split(':')[1], "--save", "", "--appendonly", "no"])!;
         var contentRoot = Path.Combine(_work, "host");

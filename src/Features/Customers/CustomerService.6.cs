@@ -484,6 +484,8 @@ namespace CustomerLibrary.Features.Customers
                             SET Activate = @NewStatus 
                             WHERE memid = @acid",
                                 new { NewStatus = newStatus, acid });
+                            // The cache holds the member's account, not the member.
+                            acid = await connection.ExecuteScalarAsync<string>("SELECT ACCOUNT FROM Membership WHERE memid = @acid", new { acid });
                         }
                         else
                         {

@@ -80,7 +80,6 @@ namespace CustomerLibrary.Features.Customers
                         }
                         else
                         {
-                            await SaveMembershipLog(connection, null, accountId, "delete");
                             CustomerLibrary.Services.CustomerAccount.SaveAccountLog(connection, null, accountId, "delete");
                         }
 
