@@ -418,6 +418,15 @@ BEGIN
     UPDATE RMD_ACLIST SET acidPath = (SELECT P.acidPath FROM PATHS P WHERE P.ACID = RMD_ACLIST.ACID);
 END
 GO
+-- The calendar: each AD date with its Bikram Sambat date (MITI).
+CREATE TABLE DATEMITI (
+    AD DATETIME NOT NULL PRIMARY KEY,
+    MITI VARCHAR(10) NOT NULL
+);
+GO
+CREATE VIEW vwAccountHierarchy AS
+SELECT * FROM VW_ACOUNT_HIERARCHY;
+GO
 INSERT INTO COMPANY (COMPANYID, NAME, INITIAL, PHISCALID) VALUES ('DEMO', 'Demo Company', 'HO', '82/83');
 INSERT INTO SETTING (AUTOCUSCODE, AUTOSUPCODE, AUTOACCODE, CompanyType, SundryDebtors, SundryCreditors, SaveSalesTranBaseUrl, LoyaltySyncInfo)
 VALUES (1, 1, 1, 'B2C', 'AS01002', 'LB01002', 'http://127.0.0.1:5090/', '{"NewMemberEndPoint":"http://127.0.0.1:5090/api/loyalty/newMember"}');

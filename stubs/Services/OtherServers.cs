@@ -1,5 +1,6 @@
 // Stand-in for the other servers this module calls over HTTP: the branch sync server, which keeps
-// the parties and users posted to it, and the loyalty app, which numbers new members. Start: dotnet run --project stubs/Services -- --urls http://127.0.0.1:5090
+// the parties and users posted to it, the loyalty app, which numbers new members, and the
+// waste-management service, which answers a customer's dues from the dues it holds. Start: dotnet run --project stubs/Services -- --urls http://127.0.0.1:5090
 using System.Collections.Concurrent;
 using System.Text.Json;
 
@@ -34,6 +35,19 @@ public static class OtherServers
         // Loyalty app: every new member gets the next number of its own sequence.
         int members = 0;
         app.MapPost("/api/loyalty/newMember", (JsonElement member) => Results.Ok(new { status = "ok", result = "LM" + Interlocked.Increment(ref members) }));
+
+        // Waste-management service: the dues recorded per customer.
+        var dues = new ConcurrentDictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+        app.MapPost("/api/dues", (JsonElement due) =>
+        {
+            var customerId = due.GetProperty("customerId").GetString()!;
+            return Results.Ok(new { status = "ok", result = dues.AddOrUpdate(customerId, due.GetProperty("amount").GetDecimal(), (_, total) => total + due.GetProperty("amount").GetDecimal()) });
+        });
+        app.MapGet("/GetDueSummary", (string customerId) =>
+        {
+            var amount = dues.GetValueOrDefault(customerId);
+            return Results.Ok(new { status = "ok", result = new { hasDue = amount > 0, message = amount > 0 ? $"Due amount: {amount:N2}" : "No dues." } });
+        });
 
         return app;
     }

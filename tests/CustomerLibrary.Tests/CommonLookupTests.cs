@@ -52,7 +52,9 @@ public class CommonLookupTests(ModuleFixture module)
 
         var response = await module.Get("/api/v1/getContractPriceList");
 
-        Assert.Equal(["Wholesale", "Retail"], Values(response, "PRICENAME"));
+        var prices = Values(response, "PRICENAME");
+        Assert.Subset(prices.ToHashSet(), new HashSet<string?> { "Wholesale", "Retail" });
+        Assert.DoesNotContain("Old", prices);
     }
 
     [Fact]

@@ -54,6 +54,7 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         Directory.CreateDirectory(contentRoot);
         var settings = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "host", "appsettings.json")))!;
         settings["OutboxSettings"]!["RedisConnectionString"] = Redis;
+        settings["WasteMgmtUrl"] = Servers.BaseAddress!.ToString();
         File.WriteAllText(Path.Combine(contentRoot, "appsettings.json"), settings.ToJsonString());
         File.WriteAllText(Path.Combine(contentRoot, "DbConnection.txt"), $"{{\"SERVER\":\"{server}\",\"DATABASE\":\"MasterDb\",\"USER\":\"sa\",\"PASSWORD\":\"\"}}");
         ContentRoot = contentRoot;

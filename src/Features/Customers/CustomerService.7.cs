@@ -263,7 +263,7 @@ namespace CustomerLibrary.Features.Customers
 
             try
             {
-                using (var connection = new SqlConnection(DbHelper.SqlConnectionString))
+                using (var connection = new SqlConnection(GetConnectionString()))
                 {
                     var query = "select a.contractPriceId, b.priceName from rmd_aclist a inner join contractPriceMaster b on a.contractPriceId = b.cmid where a.acid = @acid and b.status = 1";
 
@@ -334,7 +334,7 @@ namespace CustomerLibrary.Features.Customers
                 LEFT JOIN ORGANIZATION_TYPE_MASTER O with (nolock) ON O.OrgTypeCode = M.category
                 LEFT JOIN WasteManagement.Municipalities WM with (nolock) ON WM.ID = cd.municipality
                 LEFT JOIN DATEMITI DMT with (nolock) ON cd.BillUpToDate_AD = DMT.AD
-                LEFT JOIN DATEMITI CDMT with (nolock) ON M.REG_DATE = CDMT.AD";
+                LEFT JOIN DATEMITI CDMT with (nolock) ON M.REG_DATE = CDMT.AD" + wc;
             else if (ptype == "C")
                 q = @"select M.MEMID as CUSTID,A.ACID, CONCAT(M.FNAME, ' ' ,M.LNAME) as CUSTNAME, ISNULL(M.P_STREET, M.T_STREET) as ADDRESS, M.PANNO, M.PHONE, M.MOBILE as MOBILENO, M.EMAIL, ISNULL(M.ACTIVATE, 0) STATUS, M.STAMP, PRNT.ACNAME PARENTGROUP, A.isBasicAc 
                 from Membership M with (nolock)

@@ -106,7 +106,7 @@ namespace CustomerLibrary.Features.Customers
                             IS_OVERSEAS_PARTY as isOverSeasCustomer,
                             ra.AREA_ID as area,
                             a.area_name as areaName,
-                            state,
+                            state as province,
                             DISTRICT as district,
                             CONTRACTPRICEID as contractPrice,
                             supType,
@@ -127,7 +127,7 @@ namespace CustomerLibrary.Features.Customers
                     // Every later lookup is keyed on customerInfo.ACID, not on the incoming acid.
                     // For "C" the incoming acid is a MEMID, so the two can differ.
                     var additionalInfo = await dbConnection.QueryFirstOrDefaultAsync<AdditionalInfo>(additionalInfoSQL, new { Acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
-                    var result = await dbConnection.QueryFirstOrDefaultAsync<CustomerPartyAccount>("SELECT type, parent, ptype,acType, termsAndConditions,MAPID category from rmd_aclist where acid = @acid", new { acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
+                    var result = await dbConnection.QueryFirstOrDefaultAsync<CustomerPartyAccount>("SELECT type, parent, ptype,acType, termsAndConditions,MAPID mapId from rmd_aclist where acid = @acid", new { acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
                     var isCreditDaysExists = await dbConnection.QueryFirstOrDefaultAsync<AdditionalDetails>("SELECT CreditRemindDays from RMD_ACLIST_ADDITIONALINFO where acid = @acid", new { acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
                     // The division list is built even when no account row exists if
                     // DivisionWiseCustomerListing is on. An empty CustomerPartyAccount is used as

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using MediatR;
 using Asp.Versioning.Conventions;
 using ImsPosLibraryCore.Models;
-using static ImsPosLibraryCore.Models.CreatePdfModel;
 using CustomerLibrary.Common.Models;
 using CustomerLibrary.Common.Abstracts;
 using Microsoft.AspNetCore.Mvc;
@@ -17,7 +16,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Http.HttpResults;
-using static ImsPosLibraryCore.BusinessModels.SalesModel;
 using static CustomerLibrary.Features.Customers.Fetch.CreatePdfEndPoint;
 using Microsoft.AspNetCore.Http;
 

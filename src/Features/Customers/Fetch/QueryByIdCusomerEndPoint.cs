@@ -137,7 +137,7 @@ namespace CustomerLibrary.Features.Customers.Fetch
 
       
         /// <summary>
-        /// This handler forwards ptype and acid to ICustomerService.GetCustomerById.
+        /// This handler forwards acid and ptype to ICustomerService.GetCustomerData.
         /// </summary>
         public class CustomerAllQueryByIdQueryHandler : MediatR.IRequestHandler<CustomerAllQueryById, Result<FunctionResponse>>
         {
@@ -163,7 +163,7 @@ namespace CustomerLibrary.Features.Customers.Fetch
                 try
                 {
 
-                    return Result.Success(await _customerService.GetCustomerById(request.ptype, request.acid));
+                    return Result.Success(await _customerService.GetCustomerData(request.acid, request.ptype));
 
                 }
                 catch (Exception ex)
