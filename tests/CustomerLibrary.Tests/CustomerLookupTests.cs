@@ -7,21 +7,7 @@ namespace CustomerLibrary.Tests;
 public class CustomerLookupTests(ModuleFixture module)
 {
     async Task<JsonElement> Save(string pType, string name, string mobile, object? extra = null, object? account = null) =>
-        (await module.Post("/api/v1/saveCustomerProfile", new
-        {
-            mode = "add",
-            data = new
-            {
-                customerName = name,
-                address = "Bhaktapur",
-                mobile,
-                vatNo = pType == "V" ? "70" + mobile[^7..] : null,
-                isCustomerLedger = 1,
-                status = 1,
-                AdditionalInfo = extra ?? new { ledgerStatus = 1 },
-                customerPartyAccount = account ?? new { pType, type = "A" }
-            }
-        })).GetProperty("result2");
+        (await module.SaveParty("add", ModuleFixture.Party(pType, name, mobile, extra, account: account))).GetProperty("result2");
 
     static JsonElement Result(JsonElement response) => response.GetProperty("result");
     static List<string?> Names(JsonElement rows, string field = "CUSTNAME") => rows.EnumerateArray().Select(r => r.GetProperty(field).GetString()).ToList();

@@ -4,28 +4,13 @@ using System.Text.Json;
 using GrpcCacheClientHelper;
 using GrpcCacheClientHelper.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
+using static CustomerLibrary.Tests.ModuleFixture;
 
 namespace CustomerLibrary.Tests;
 
 [Collection("module")]
 public class CustomerSaveTests(ModuleFixture module)
 {
-    static object Party(string pType, string name, string mobile, object? extra = null, string acid = "", string? custId = null) => new
-    {
-        acid,
-        custId,
-        customerName = name,
-        address = "Kathmandu",
-        mobile,
-        vatNo = pType == "V" ? "60" + mobile[^7..] : null,
-        isCustomerLedger = 1,
-        status = 1,
-        AdditionalInfo = extra ?? new { ledgerStatus = 1 },
-        customerPartyAccount = new { pType, type = "A", city = "Kathmandu" }
-    };
-
-    async Task<JsonElement> Save(string mode, object data) => await module.Post("/api/v1/saveCustomerProfile", new { mode, data });
-
     static string Acid(JsonElement saved) => saved.GetProperty("result2").GetProperty("acid").GetString()!;
     static string CustId(JsonElement saved) => saved.GetProperty("result2").GetProperty("custId").GetString()!;
 
@@ -34,8 +19,8 @@ public class CustomerSaveTests(ModuleFixture module)
     {
         module.Sql("INSERT INTO tblArea (AREA_ID, AREA_NAME) VALUES (70, 'Lalitpur')");
         int area = module.Scalar<int>("SELECT MAX(AREA_ID) + 1 FROM tblArea");
-        var first = await Save("add", Party("C", "Asha Stores", "9811000001"));
-        var second = await Save("add", Party("C", "Bikash Mart", "9811000002"));
+        var first = await module.SaveParty("add", Party("C", "Asha Stores", "9811000001"));
+        var second = await module.SaveParty("add", Party("C", "Bikash Mart", "9811000002"));
 
         Assert.Equal("Customer saved successfully.", first.GetProperty("result").GetString());
         Assert.NotEqual(Acid(first), Acid(second));
@@ -59,9 +44,9 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task SaveCustomerProfile_edits_a_customer_and_logs_the_old_row()
     {
-        var added = await Save("add", Party("C", "Chitra Traders", "9811000011"));
+        var added = await module.SaveParty("add", Party("C", "Chitra Traders", "9811000011"));
 
-        var edited = await Save("edit", Party("C", "Chitra Traders Pvt", "9811000011", new { ledgerStatus = 1, province = "Bagmati" }, Acid(added), CustId(added)));
+        var edited = await module.SaveParty("edit", Party("C", "Chitra Traders Pvt", "9811000011", new { ledgerStatus = 1, province = "Bagmati" }, Acid(added), CustId(added)));
 
         Assert.Equal("ok", edited.GetProperty("status").GetString());
         Assert.Equal("Chitra Traders Pvt", module.Scalar<string>("SELECT ACNAME FROM RMD_ACLIST WHERE ACID = @acid", new { acid = Acid(added) }));
@@ -73,7 +58,7 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task SaveCustomerProfile_adds_a_vendor_under_the_vendor_group_without_membership()
     {
-        var vendor = await Save("add", Party("V", "Dipak Suppliers", "9811000021"));
+        var vendor = await module.SaveParty("add", Party("V", "Dipak Suppliers", "9811000021"));
 
         Assert.Equal("Vendor saved successfully.", vendor.GetProperty("result").GetString());
         Assert.Equal("PAG01", module.Scalar<string>("SELECT PARENT FROM RMD_ACLIST WHERE ACID = @acid AND PType = 'V'", new { acid = Acid(vendor) }));
@@ -83,7 +68,7 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task SaveCustomerProfile_refuses_a_duplicate_mobile_number()
     {
-        await Save("add", Party("C", "Elina Shop", "9811000031"));
+        await module.SaveParty("add", Party("C", "Elina Shop", "9811000031"));
 
         var response = await module.CreateClient().PostAsJsonAsync("/api/v1/saveCustomerProfile", new { mode = "add", data = Party("C", "Another Shop", "9811000031") });
 
@@ -95,9 +80,9 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task SaveCustomerProfile_adds_and_edits_a_chart_of_accounts_entry()
     {
-        var added = await Save("add", new { customerName = "Telephone Charges", AdditionalInfo = new { ledgerStatus = 1 }, customerPartyAccount = new { pType = "A", type = "A", parent = "EX" } });
+        var added = await module.SaveParty("add", new { customerName = "Telephone Charges", AdditionalInfo = new { ledgerStatus = 1 }, customerPartyAccount = new { pType = "A", type = "A", parent = "EX" } });
         var acid = Acid(added);
-        var edited = await Save("edit", new { acid, customerName = "Phone and Internet", AdditionalInfo = new { ledgerStatus = 1 }, customerPartyAccount = new { acid, pType = "A", type = "A", parent = "EX" } });
+        var edited = await module.SaveParty("edit", new { acid, customerName = "Phone and Internet", AdditionalInfo = new { ledgerStatus = 1 }, customerPartyAccount = new { acid, pType = "A", type = "A", parent = "EX" } });
 
         Assert.StartsWith("EXHO", acid);
         Assert.Equal("Chart Of Accounts is saved Successfully", edited.GetProperty("result").GetString());
@@ -120,8 +105,8 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task ToggleCustomerStatus_flips_the_member_or_the_account_and_refreshes_the_cache()
     {
-        var customer = await Save("add", Party("C", "Januka Store", "9811000051"));
-        var vendor = await Save("add", Party("V", "Kamal Supplies", "9811000052"));
+        var customer = await module.SaveParty("add", Party("C", "Januka Store", "9811000051"));
+        var vendor = await module.SaveParty("add", Party("V", "Kamal Supplies", "9811000052"));
         var cache = (InMemoryAccountCache)module.Services.GetRequiredService<IGrpcCacheWriteThroughService>();
         await ModuleFixture.Eventually(() => Task.FromResult(cache.Accounts.GetValueOrDefault(Acid(customer))));
         cache.Accounts.Clear();
@@ -137,8 +122,8 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task DeleteCustomer_deactivates_a_party_and_refuses_one_with_transactions()
     {
-        var customer = await Save("add", Party("C", "Laxmi Traders", "9811000061"));
-        var used = await Save("add", Party("V", "Madan Suppliers", "9811000062"));
+        var customer = await module.SaveParty("add", Party("C", "Laxmi Traders", "9811000061"));
+        var used = await module.SaveParty("add", Party("V", "Madan Suppliers", "9811000062"));
         module.Sql("INSERT INTO RMD_TRNTRAN (VCHRNO, A_ACID, CRAMNT) VALUES ('PI1', @acid, 500)", new { acid = Acid(used) });
 
         var refused = await module.CreateClient().PostAsync($"/api/v1/deleteCustomer/V?acid={Acid(used)}", null);
@@ -156,7 +141,7 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task CheckDuplicateValidation_follows_the_duplicate_VAT_setting()
     {
-        await Save("add", Party("V", "Nabin Impex", "9811000071"));
+        await module.SaveParty("add", Party("V", "Nabin Impex", "9811000071"));
         var sameNameAndVat = new { pType = "V", customerName = "Nabin Impex", vatNo = "601000071", address = "Kathmandu" };
         var otherName = new { pType = "V", customerName = "Other Impex", vatNo = "601000071" };
         try
@@ -185,7 +170,7 @@ public class CustomerSaveTests(ModuleFixture module)
     [Fact]
     public async Task RealignPartyHierarchy_rebuilds_the_paths_from_the_parents()
     {
-        var customer = await Save("add", Party("C", "Om Bhandar", "9811000081"));
+        var customer = await module.SaveParty("add", Party("C", "Om Bhandar", "9811000081"));
         module.Sql("UPDATE RMD_ACLIST SET acidPath = 'WRONG' WHERE ACID = @acid", new { acid = Acid(customer) });
 
         var response = await module.CreateClient().PostAsync("/api/v1/realignPartyHierarchy", null);
@@ -202,7 +187,7 @@ public class CustomerSaveTests(ModuleFixture module)
                      INSERT INTO EmailVchrType (ID, VoucherType, VoucherName) VALUES (1, 'SI', 'Sales Invoice')");
         try
         {
-            var saved = await Save("add", new
+            var saved = await module.SaveParty("add", new
             {
                 acid = "",
                 customerName = "Pabitra Enterprises",
@@ -251,8 +236,8 @@ public class CustomerSaveTests(ModuleFixture module)
         module.Sql("UPDATE SETTING SET ENABLE_LOYALTY_APP = 1, DEFAULT_MEMSCHEME_ID = 'S9'");
         try
         {
-            var first = await Save("add", Party("C", "Rita Loyal", "9811000101", new { ledgerStatus = 1, createMember = 1, membershipInfo = new { gender = "F" } }));
-            var second = await Save("add", Party("C", "Sunil Loyal", "9811000102", new { ledgerStatus = 1, createMember = 1, membershipInfo = new { gender = "M" } }));
+            var first = await module.SaveParty("add", Party("C", "Rita Loyal", "9811000101", new { ledgerStatus = 1, createMember = 1, membershipInfo = new { gender = "F" } }));
+            var second = await module.SaveParty("add", Party("C", "Sunil Loyal", "9811000102", new { ledgerStatus = 1, createMember = 1, membershipInfo = new { gender = "M" } }));
 
             Assert.Matches("^LM[0-9]+$", CustId(first));
             Assert.Equal(int.Parse(CustId(first)[2..]) + 1, int.Parse(CustId(second)[2..]));

@@ -87,28 +87,33 @@ public class LedgerGroupTests(ModuleFixture module)
     [Fact]
     public async Task SaveNewLedgerGroup_adds_edits_and_syncs_the_group()
     {
+        int number = module.Scalar<int>("SELECT ISNULL((SELECT CurNo FROM RMD_SEQUENCES WHERE VNAME = 'Account'), 1)");
+        var cache = (InMemoryAccountCache)module.Services.GetRequiredService<IGrpcCacheWriteThroughService>();
         var added = await module.Post("/api/v1/saveNewLedgerGroup", new { mode = "add", data = new { ACNAME = "Office Expenses", PARENT = "EX", ACTYPE = "EX", TYPE = "G" } });
         var duplicate = await module.CreateClient().PostAsJsonAsync("/api/v1/saveNewLedgerGroup", new { mode = "add", data = new { ACNAME = "Office Expenses", PARENT = "EX", ACTYPE = "EX", TYPE = "G" } });
-        var acid = added.GetProperty("result2").GetProperty("acid").GetString();
+        var acid = added.GetProperty("result2").GetProperty("acid").GetString()!;
+        await Synced(acid, "Office Expenses");
+        await ModuleFixture.Eventually(() => Task.FromResult(cache.Accounts.TryGetValue(acid, out var a) && a.Acname == "Office Expenses" ? a : null));
         var edited = await module.Post("/api/v1/saveNewLedgerGroup", new { mode = "edit", data = new { ACID = acid, ACNAME = "Office Costs", PARENT = "EX", ACTYPE = "EX", TYPE = "G", MarkInactive = 1 } });
 
-        Assert.Equal("EXHO1", acid);
+        Assert.Equal($"EXHO{number}", acid);
         Assert.Equal("Ledger Group Has Been Created Successfully", Result(added).GetString());
-        Assert.Equal(@"PL\EX\EXHO1\", module.Scalar<string>("SELECT acidPath FROM RMD_ACLIST WHERE ACID = 'EXHO1'"));
-        Assert.Equal(2, module.Scalar<int>("SELECT CurNo FROM RMD_SEQUENCES WHERE VNAME = 'Account'"));
+        Assert.Equal(@$"PL\EX\{acid}\", module.Scalar<string>("SELECT acidPath FROM RMD_ACLIST WHERE ACID = @acid", new { acid }));
+        Assert.Equal(number + 1, module.Scalar<int>("SELECT CurNo FROM RMD_SEQUENCES WHERE VNAME = 'Account'"));
         Assert.Equal(HttpStatusCode.BadRequest, duplicate.StatusCode);
         Assert.Contains("Duplicate Account Name", await duplicate.Content.ReadAsStringAsync());
         Assert.Equal("ok", edited.GetProperty("status").GetString());
-        Assert.Equal(0, module.Scalar<int>("SELECT ACTIVATE FROM RMD_ACLIST WHERE ACID = 'EXHO1'"));
-        var synced = await ModuleFixture.Eventually(async () =>
-        {
-            var party = await module.Servers.GetAsync("api/syncedParties/EXHO1");
-            var body = party.IsSuccessStatusCode ? await party.Content.ReadFromJsonAsync<JsonElement>() : default;
-            return body.ValueKind == JsonValueKind.Object && body.GetProperty("partyAccount").GetProperty("ACNAME").GetString() == "Office Costs" ? (JsonElement?)body : null;
-        });
-        Assert.Equal("HO", synced.Value.GetProperty("INITIAL").GetString());
-        var cache = (InMemoryAccountCache)module.Services.GetRequiredService<IGrpcCacheWriteThroughService>();
-        var cached = await ModuleFixture.Eventually(() => Task.FromResult(cache.Accounts.TryGetValue("EXHO1", out var a) && a.Acname == "Office Costs" ? a : null));
+        Assert.Equal(0, module.Scalar<int>("SELECT ACTIVATE FROM RMD_ACLIST WHERE ACID = @acid", new { acid }));
+        Assert.Equal("HO", (await Synced(acid, "Office Costs")).GetProperty("INITIAL").GetString());
+        var cached = await ModuleFixture.Eventually(() => Task.FromResult(cache.Accounts.TryGetValue(acid, out var a) && a.Acname == "Office Costs" ? a : null));
         Assert.Equal(0, cached.Activate);
     }
+
+    /// <summary>The party as the branch sync server last received it, once it carries the name.</summary>
+    async Task<JsonElement> Synced(string acid, string name) => (await ModuleFixture.Eventually(async () =>
+    {
+        var party = await module.Servers.GetAsync($"api/syncedParties/{acid}");
+        var body = party.IsSuccessStatusCode ? await party.Content.ReadFromJsonAsync<JsonElement>() : default;
+        return body.ValueKind == JsonValueKind.Object && body.GetProperty("partyAccount").GetProperty("ACNAME").GetString() == name ? (JsonElement?)body : null;
+    })).Value;
 }

@@ -75,6 +75,23 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
+    /// <summary>A party as saveCustomerProfile takes it: active, with a ledger account.</summary>
+    public static object Party(string pType, string name, string mobile, object? extra = null, string acid = "", string? custId = null, object? account = null) => new
+    {
+        acid,
+        custId,
+        customerName = name,
+        address = "Kathmandu",
+        mobile,
+        vatNo = pType == "V" ? "60" + mobile[^7..] : null,
+        isCustomerLedger = 1,
+        status = 1,
+        AdditionalInfo = extra ?? new { ledgerStatus = 1 },
+        customerPartyAccount = account ?? new { pType, type = "A", city = "Kathmandu" }
+    };
+
+    public async Task<JsonElement> SaveParty(string mode, object data) => await Post("/api/v1/saveCustomerProfile", new { mode, data });
+
     /// <summary>Runs SQL on the company database, as a test's own setup.</summary>
     public int Sql(string sql, object? param = null)
     {
