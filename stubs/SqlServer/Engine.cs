@@ -141,7 +141,7 @@ public sealed class Session(Databases databases) : IDisposable
             else w.Done(0, 0, 0);
             return true;
         }
-        catch (Exception ex) when (ex is SqliteException or SqlError or InvalidOperationException or FormatException or ArgumentException)
+        catch (Exception ex)
         {
             LastError = ex is SqliteException se ? se.Message.Replace("SQLite Error " + se.SqliteErrorCode + ": ", "").Trim('\'', '.') : ex.Message;
             w.Error(ex is SqlError ? 137 : 50000, LastError);
