@@ -432,6 +432,7 @@ INSERT INTO SETTING (AUTOCUSCODE, AUTOSUPCODE, AUTOACCODE, CompanyType, SundryDe
 VALUES (1, 1, 1, 'B2C', 'AS01002', 'LB01002', 'http://127.0.0.1:5090/', '{"NewMemberEndPoint":"http://127.0.0.1:5090/api/loyalty/newMember"}');
 INSERT INTO USERPROFILES (UNAME, DIVISION, ISMAIN) VALUES ('admin', 'HO', 1);
 INSERT INTO DIVISION (INITIAL, NAME, COMID, MAIN) VALUES ('HO', 'Head Office', 'DEMO', 1);
+INSERT INTO RMD_SEQUENCES (VNAME, [AUTO], [Start], CurNo, DIVISION, PhiscalID, DIV) VALUES ('Account', 1, 1, 1, 'HO', '82/83', 'HO');
 GO
 -- The base account groups: the roots, the main groups, and the sundry debtors and creditors.
 INSERT INTO RMD_ACLIST (ACID, ACNAME, PARENT, TYPE, ACTYPE, acidPath, isBasicAc) VALUES

@@ -392,7 +392,7 @@ public static class Values
             _ when d.Contains("BIGINT") => (Col.BigInt, 0),
             _ when d.StartsWith("BIT") => (Col.Bit, 0),
             _ when d.Contains("INT") => (Col.Int, 0),
-            _ when d.StartsWith("DECIMAL") || d.StartsWith("NUMERIC") => (Col.Decimal, ScaleOf(d)),
+            _ when d.StartsWith("DECIMAL") || d.StartsWith("NUMERIC") => (Col.Decimal, 0),
             _ when d.Contains("MONEY") => (Col.Decimal, 4),
             _ when d.StartsWith("FLOAT") || d.StartsWith("REAL") || d.StartsWith("DOUBLE") => (Col.Float, 0),
             _ when d.StartsWith("DATETIME") || d.StartsWith("SMALLDATETIME") => (Col.DateTime, 0),
@@ -402,15 +402,14 @@ public static class Values
             _ => Infer(values)
         };
         if (!values.All(v => v == null || Fits(type.Item1, v))) type = Infer(values);
+        if (type.Item1 == Col.Decimal) type.Item2 = Math.Max(type.Item2, ScaleOf(values));
         bool max = values.Any(v => (v is string s && s.Length > 4000) || (v is byte[] b && b.Length > 8000));
         return (type.Item1, type.Item2, max);
     }
 
-    static int ScaleOf(string decl)
-    {
-        var m = System.Text.RegularExpressions.Regex.Match(decl, @",\s*(\d+)");
-        return m.Success ? int.Parse(m.Groups[1].Value) : 0;
-    }
+    // Microsoft.Data.Sqlite names the declared type without "(p, s)": the scale is the one the values carry.
+    static int ScaleOf(List<object?> values) =>
+        values.Where(v => v != null).Select(v => (int)Convert.ToDecimal(v, CultureInfo.InvariantCulture).Scale).DefaultIfEmpty(0).Max();
 
     static (Col, int) Infer(List<object?> values)
     {

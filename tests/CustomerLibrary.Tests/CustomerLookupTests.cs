@@ -155,11 +155,11 @@ public class CustomerLookupTests(ModuleFixture module)
     {
         module.Sql(@"INSERT INTO DATEMITI (AD, MITI) VALUES ('2026-01-01', '2082-09-17'), ('2026-07-01', '2083-03-17');
                      INSERT INTO WasteManagement.tblCustomerRate (customerId, RateID, rate, effectiveFrom_AD, effectiveUpto_AD) VALUES
-                     ('HOPA901', 901, 250, '2026-01-01', '2026-07-01'), ('HOPA901', 902, 300, '2026-07-01', NULL)");
+                     ('HOPA901', 901, 250, '2026-01-01', '2026-07-01'), ('HOPA901', 902, 425.50, '2026-07-01', NULL)");
 
         var rates = Result(await module.Get("/api/v1/getCustomerRateInfo?customerId=HOPA901")).EnumerateArray().ToList();
 
-        Assert.Equal([300m, 250m], rates.Select(r => r.GetProperty("rate").GetDecimal()));
+        Assert.Equal([425.5m, 250m], rates.Select(r => r.GetProperty("rate").GetDecimal()));
         Assert.Equal("2083-03-17", rates[0].GetProperty("effectiveFrom_BS").GetString());
         Assert.Equal("2083-03-17", rates[1].GetProperty("effectiveUpto_BS").GetString());
     }

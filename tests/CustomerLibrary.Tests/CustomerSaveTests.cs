@@ -29,6 +29,7 @@ public class CustomerSaveTests(ModuleFixture module)
         Assert.Equal(@$"AC\PA\PAG02\{Acid(first)}\", module.Scalar<string>("SELECT acidPath FROM RMD_ACLIST WHERE ACID = @acid", new { acid = Acid(first) }));
         Assert.Equal(area.ToString(), module.Scalar<string>("SELECT AREA_ID FROM RMD_ACLIST WHERE ACID = @acid", new { acid = Acid(first) }));
         Assert.Equal(Acid(first), module.Scalar<string>("SELECT ACCOUNT FROM MEMBERSHIP WHERE MEMID = @memid", new { memid = CustId(first) }));
+        Assert.Equal(Acid(first), module.Scalar<string>("SELECT CNO FROM MEMBERSHIP WHERE MEMID = @memid", new { memid = CustId(first) }));
         Assert.Equal(1, module.Scalar<int>("SELECT COUNT(*) FROM tblUserWorkingLog WHERE FormName = 'Customer Profile' AND WorkDetail LIKE @acid", new { acid = $"%{Acid(second)}%" }));
         var synced = await ModuleFixture.Eventually(async () =>
         {

@@ -70,10 +70,12 @@ public class LedgerGroupTests(ModuleFixture module)
         var accounts = Sheet(await module.Post("/api/v1/getAllLegerList", new { data = new { data = "Account" } }));
         var subledgers = Sheet(await module.Post("/api/v1/getAllLegerList", new { data = new { data = "Subledger" } }));
         var filtered = Sheet(await module.Post("/api/v1/getLedgerByFilter", new { data = new { FILTER = "Account", SUBGROUP = "EX" } }));
+        var oneOfGroup = Sheet(await module.Post("/api/v1/getLedgerByFilter", new { data = new { FILTER = "Account", SUBGROUP = "EX", ACID = "EXHO91" } }));
 
         Assert.Contains(["Expenses", "Rent"], accounts.Select(r => new[] { r["A/C MAIN GROUP"], r["A/C NAME"] }));
         Assert.Contains("Project Y", subledgers.Select(r => r["SUBLEDGER NAME"]));
         Assert.Equal(["Rent", "Wages"], filtered.Select(r => r["A/C NAME"]).Order());
+        Assert.Equal(["Wages"], oneOfGroup.Select(r => r["A/C NAME"]));
     }
 
     static List<Dictionary<string, string>> Sheet(JsonElement response)

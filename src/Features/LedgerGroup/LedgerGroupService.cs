@@ -597,7 +597,7 @@ A.ACCODE,A.ACTYPE, A.isBasicAc FROM RMD_ACLIST A WHERE A.ISACTIVE =1 AND A.TYPE 
 
 
                     if (!string.IsNullOrEmpty(filterData.ACID))
-                        whereCondition = whereCondition + " where A.ACID = @ACID " + divfilter;
+                        whereCondition = whereCondition + (whereCondition == "" ? " where" : " and") + " A.ACID = @ACID " + divfilter;
 
                     if (string.IsNullOrEmpty(filterData.ACID) && string.IsNullOrEmpty(filterData.SUBGROUP) && !string.IsNullOrEmpty(filterData.MAINGROUP))
                         whereCondition = whereCondition + " where A.ACTYPE = @MAINGROUP " + divfilter;
