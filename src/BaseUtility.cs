@@ -16,9 +16,9 @@ namespace CustomerLibrary
         {
             DateTime value = new DateTime();
 
-            // Lowercase "mm" is minutes, not months; the format is assigned but Parse still
-            // accepts other forms the culture recognizes.
-            var sDateFormat = "yyyy-mm-dd HH:mm:ss";
+            // Year, month, day first; the format is assigned but Parse still accepts other forms
+            // the culture recognizes.
+            var sDateFormat = "yyyy-MM-dd HH:mm:ss";
             try
             {
                 // Parsing uses Turkish culture rules, so day-first dates and Turkish month names

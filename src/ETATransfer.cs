@@ -405,12 +405,11 @@ public class ETATransfer
                         cls.AddInsertColumn("TDOVKOD", DbType.String, Master_.FISDOVKOD);
                         cls.AddInsertColumn("TDOVTUR", DbType.String, Master_.FISDOVTUR);
                         cls.AddInsertColumn("TVADETAR", DbType.DateTime, Master_.FISVADETAR.ToString("yyyy-MM-dd"));
-                        // TDOVTUTAR is the currency total of every detail line, not of the current
-                        // rate group, so each tax-total row carries the same sum. Example: lines
-                        // of 50 and 30 give 80 on every row, whatever the rate split. It reads the
+                        // TDOVTUTAR is the currency total of the detail lines at this row's rate.
+                        // Example: lines of 50 at 10 and 30 at 20 give 50 and 30. It reads the
                         // in-memory list, so it relies on ListTransferDetail being non-null
                         // whenever the query returned rows.
-                        value = Master_.ListTransferDetail.Sum(x_ => x_.HARDOVTUTAR);
+                        value = Master_.ListTransferDetail.Where(x_ => x_.HARKDVYUZ == Convert.ToDouble(row["HARKDVYUZ"])).Sum(x_ => x_.HARDOVTUTAR);
                         cls.AddInsertColumn("TDOVTUTAR", DbType.Double, value);
 
                         cls.AddInsertColumn("TTAMSAYI1", DbType.Int32, 0);

@@ -14,6 +14,11 @@ public class InMemoryOutboxPublisher : IOutboxPublisher
     /// </summary>
     private readonly System.Threading.Channels.Channel<OutboxEventWrapper> _channel;
 
+    /// <summary>
+    /// Where in-process readers take the queued events, oldest first.
+    /// </summary>
+    public System.Threading.Channels.ChannelReader<OutboxEventWrapper> Reader => _channel.Reader;
+
     public InMemoryOutboxPublisher()
     {
         _channel = System.Threading.Channels.Channel.CreateUnbounded<OutboxEventWrapper>();

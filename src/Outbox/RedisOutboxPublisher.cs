@@ -34,9 +34,9 @@ public class RedisOutboxPublisher : IOutboxPublisher
         _options.KeyPrefix = prefix;
 
         // Lazy defers connecting until the first publish, so constructing the publisher never
-        // contacts Redis. A connect failure surfaces from PublishAsync, and Lazy caches it for
-        // later calls.
-        _redis = new Lazy<IConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(connStr));
+        // contacts Redis. A connect failure surfaces from PublishAsync and is not cached, so a
+        // later publish connects again.
+        _redis = new Lazy<IConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(connStr), LazyThreadSafetyMode.PublicationOnly);
     }
 
     /// <summary>

@@ -6,14 +6,18 @@ namespace CustomerLibrary.Tests;
 public class DocumentUploadTests(ModuleFixture module)
 {
     [Fact]
-    public async Task FileUpload_without_a_file_is_refused()
+    public async Task FileUpload_without_a_file_or_with_a_page_is_refused()
     {
         var form = new MultipartFormDataContent { { new StringContent("Logo"), "DocumentHeading" } };
+        var page = new MultipartFormDataContent { { new StringContent("Pages"), "DocumentHeading" }, { new ByteArrayContent("<script></script>"u8.ToArray()), "file", "offer.html" } };
 
         var response = await module.CreateClient().PostAsync("/api/v1/FileUpload", form);
+        var pageResponse = await module.CreateClient().PostAsync("/api/v1/FileUpload", page);
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Equal("\"Request should contain a file.\"", await response.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, pageResponse.StatusCode);
+        Assert.False(Directory.Exists(Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "DEMO", "Demo Company", "Pages")));
     }
 
     [Fact]

@@ -117,7 +117,7 @@ public sealed class ModuleFixture : WebApplicationFactory<Program>
         return con.ExecuteScalar<T>(sql, param);
     }
 
-    static int FreePort()
+    public static int FreePort()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();

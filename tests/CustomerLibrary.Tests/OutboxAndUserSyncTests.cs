@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using CustomerLibrary.Common.Helpers;
 using CustomerLibrary.Outbox;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using StackExchange.Redis;
 
@@ -22,6 +23,44 @@ public class OutboxAndUserSyncTests(ModuleFixture module)
         var queued = await redis.GetDatabase().ListRangeAsync("outbox:customer:save-customer");
         Assert.Equal("{\"acid\":\"PAHO7\",\"name\":\"Sita\"}", queued.Single().ToString());
         Assert.Equal("{\"acid\":\"PAHO7\",\"name\":\"Sita\"}", await announced.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public async Task PublishAsync_connects_again_once_Redis_is_up()
+    {
+        var address = $"127.0.0.1:{ModuleFixture.FreePort()}";
+        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["OutboxSettings:RedisConnectionString"] = address + ",connectTimeout=500" }).Build();
+        var publisher = new ServiceCollection().AddSingleton<IConfiguration>(settings).AddOutboxPublisher(settings).BuildServiceProvider().GetRequiredService<IOutboxPublisher>();
+
+        await Assert.ThrowsAsync<RedisConnectionException>(() => publisher.PublishAsync("save-customer", new { acid = "PAHO8" }));
+        using var server = System.Diagnostics.Process.Start("redis-server", ["--bind", "127.0.0.1", "--port", address.Split(':')[1], "--save", "", "--appendonly", "no"])!;
+        try
+        {
+            await ModuleFixture.Eventually(async () =>
+            {
+                try { await publisher.PublishAsync("save-customer", new { acid = "PAHO8" }); return "sent"; }
+                catch (RedisConnectionException) { return null; }
+            });
+
+            using var redis = await ConnectionMultiplexer.ConnectAsync(address);
+            Assert.Equal("{\"acid\":\"PAHO8\"}", (await redis.GetDatabase().ListRangeAsync("outbox:customer:save-customer")).Single().ToString());
+        }
+        finally
+        {
+            server.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task PublishAsync_in_memory_queues_the_message_for_the_reader()
+    {
+        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["OutboxSettings:Provider"] = "InMemory" }).Build();
+        var publisher = (InMemoryOutboxPublisher)new ServiceCollection().AddOutboxPublisher(settings).BuildServiceProvider().GetRequiredService<IOutboxPublisher>();
+
+        await publisher.PublishAsync("save-customer", new { acid = "PAHO9" });
+
+        Assert.True(publisher.Reader.TryRead(out var queued));
+        Assert.Equal(new OutboxEventWrapper("save-customer", "{\"acid\":\"PAHO9\"}"), queued);
     }
 
     [Fact]

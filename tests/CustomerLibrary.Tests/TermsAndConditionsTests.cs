@@ -38,17 +38,20 @@ public class TermsAndConditionsTests(ModuleFixture module)
     public async Task Terms_paged_list_pages_and_filters()
     {
         await Save("Warranty A", "One year");
-        await Save("Warranty B", "Two years");
+        int warrantyB = await Save("Warranty B", "Two years");
         await Save("Packing", "Boxed");
         var ids = Result(await module.Get("/api/v1/getPOTermsAndConditions")).EnumerateArray().Select(t => t.GetProperty("id").GetInt32()).ToList();
 
         var page = Result(await module.Get("/api/v1/getPOTermsAndConditionsPagedList?currentPage=2&maxResultCount=2&sort=&filters="));
         var filtered = Result(await module.Get("/api/v1/getPOTermsAndConditionsPagedList?currentPage=1&maxResultCount=10&sort=&filters=" + Uri.EscapeDataString("[{\"Field\":\"LABEL\",\"Value\":\"warranty\"}]")));
+        var labelAndId = Result(await module.Get("/api/v1/getPOTermsAndConditionsPagedList?currentPage=1&maxResultCount=10&sort=&filters="
+            + Uri.EscapeDataString($"[{{\"Field\":\"LABEL\",\"Value\":\"warranty\"}},{{\"Field\":\"ID\",\"Value\":\"{warrantyB}\"}}]")));
 
         Assert.Equal(ids.Count, page.GetProperty("totalCount").GetInt32());
         Assert.Equal(ids.Skip(2).Take(2), page.GetProperty("items").EnumerateArray().Select(t => t.GetProperty("ID").GetInt32()));
         Assert.Equal(2, filtered.GetProperty("totalCount").GetInt32());
         Assert.Equal(["Warranty A", "Warranty B"], filtered.GetProperty("items").EnumerateArray().Select(t => t.GetProperty("Label").GetString()));
+        Assert.Equal(["Warranty B"], labelAndId.GetProperty("items").EnumerateArray().Select(t => t.GetProperty("Label").GetString()));
     }
 
     [Fact]

@@ -97,7 +97,15 @@ namespace CustomerLibrary.Common.Helpers
 
                         _SERVER = result.SERVERNAME;
                         _DATABASE = result.DATABASENAME;
-                        return $"server={_SERVER};user id={_USER}; password={_PASSWORD};initial catalog={_DATABASE};TrustServerCertificate=true;Encrypt=false;";
+                        return new SqlConnectionStringBuilder
+                        {
+                            DataSource = _SERVER,
+                            UserID = _USER,
+                            Password = _PASSWORD,
+                            InitialCatalog = _DATABASE,
+                            TrustServerCertificate = true,
+                            Encrypt = false
+                        }.ConnectionString;
 
                     }
                     else

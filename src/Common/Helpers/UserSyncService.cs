@@ -22,7 +22,6 @@ namespace CustomerLibrary.Common.Helpers
 
         private async Task<FunctionResponse> PostSync(ConnectingUser conUser, string key, object? saveData, string route)
         {
-            HttpClient _client;
             try
             {
                 string URLAsText = "";
@@ -36,13 +35,13 @@ namespace CustomerLibrary.Common.Helpers
                 var postData = new ExpandoObject();
                 ((dynamic)postData).data = saveData_;
 
-                _client = new HttpClient();
+                using var _client = new HttpClient();
                 _client.BaseAddress = new Uri(URLAsText);
                 _client.DefaultRequestHeaders.Accept.Clear();
                 dynamic data = JsonConvert.SerializeObject(postData);
                 StringContent dataToSave;
                 dataToSave = new StringContent(data, Encoding.UTF8, "application/json");
-                var response = await _client.PostAsync(route, dataToSave);
+                using var response = await _client.PostAsync(route, dataToSave);
                 if (response.IsSuccessStatusCode)
                 {
                     return new FunctionResponse() { status = "ok", result = "Synced successfully." };

@@ -80,8 +80,9 @@ namespace CustomerLibrary.Features.Customers
             {
                 using (var con = new SqlConnection(GetConnectionString()))
                 {
-                    string pagedQuery = CL_PagingHelper.GetNewPagedQuery(query, currentPage, maxResultCount, filters, sort, "CUSTNAME", out string filterValue);
-                    using var multi = await con.QueryMultipleAsync(pagedQuery, new { maxResultCount, filterValue, path, status = int.TryParse(status, out int active) ? active : (int?)null });
+                    string pagedQuery = CL_PagingHelper.GetNewPagedQuery(query, currentPage, maxResultCount, filters, sort, "CUSTNAME", out DynamicParameters filterValues);
+                    filterValues.AddDynamicParams(new { maxResultCount, path, status = int.TryParse(status, out int active) ? active : (int?)null });
+                    using var multi = await con.QueryMultipleAsync(pagedQuery, filterValues);
                     int totalCount = multi.ReadFirstOrDefault<int>();
                     var items = multi.Read();
                     return new FunctionResponse { status = "ok", result = new { items, totalCount } };

@@ -633,13 +633,13 @@ LEFT JOIN DATEMITI DMT with (nolock) ON cd.BillUpToDate_AD = DMT.AD
 LEFT JOIN DATEMITI CDMT with (nolock) ON M.REG_DATE = CDMT.AD
 ";
                     }
-                    else if (filterData.type == "Customer")
+                    else if (string.Equals(filterData.type, "Customer", StringComparison.OrdinalIgnoreCase))
                     {
                         qry = @"select M.MEMID as [Customer Id], CONCAT(M.FNAME, ' ' ,M.LNAME) as [Customer Name], A.ACCODE [Customer Code], ISNULL(M.P_STREET, M.T_STREET) as [Address], M.PANNO [Vat No.], ISNULL(A.ptype, 'C') [Party Type], A.Category, Parent.Parent_group_name [Parent Group Name], M.MOBILE [Mobile No], M.PHONE [Phone No.], M.EMAIL [Email], A.AREA,A.STATE PROVINCE, ISNULL(M.ACTIVATE, 0) STATUS, isNull(A.CRLIMIT,0) [CREDIT LIMIT], isNull(A.CRPERIOD,0) [CREDIT DAYS] from Membership M with (nolock) left join Rmd_aclist A with (nolock) on M.account = A.ACID 
 outer apply (SELECT TOP 1 ACNAME  Parent_group_name from RMD_ACLIST as Parent with (nolock) where Parent.ACID=A.Parent ) Parent 
 where M.ISACTIVE = 1 and ISNULL(A.ptype,'C')='C' " + divfilter;
                     }
-                    else if (filterData.type == "Supplier")
+                    else if (string.Equals(filterData.type, "Supplier", StringComparison.OrdinalIgnoreCase))
                     {
                         qry = @"select A.ACID as [Account Id], A.ACNAME as [Supplier Name], A.ACCODE [Supplier Code], A.ADDRESS [Address], A.VATNO [Vat No.], ISNULL(A.ptype, 'C') [Party Type], A.Category, Parent.Parent_group_name [Parent Group Name], A.MOBILE [Mobile No], A.PHONE [Phone No.], A.EMAIL [Email], A.AREA,A.STATE PROVINCE, ISNULL(A.ACTIVATE, 0) STATUS, isNull(A.CRLIMIT,0) [CREDIT LIMIT], isNull(A.CRPERIOD,0) [CREDIT DAYS] from Rmd_aclist A with (nolock) 
 outer apply (SELECT TOP 1 ACNAME  Parent_group_name from RMD_ACLIST as Parent with (nolock) where Parent.ACID=A.Parent ) Parent 

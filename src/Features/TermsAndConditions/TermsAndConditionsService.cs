@@ -188,12 +188,13 @@ public class TermsAndConditionsService : ITermsAndConditionsService
             {
                 string sql = "SELECT ID, Label, TermsAndConditions FROM PO_TermsAndConditions";
 
-                string countQuery = string.Empty;
-                string query = CL_PagingHelper.GetNewPagedQuery(sql, currentPage, pageSize,  filters, sort, "ID", out countQuery, "ASC", false);
+                DynamicParameters filterValues;
+                string query = CL_PagingHelper.GetNewPagedQuery(sql, currentPage, pageSize,  filters, sort, "ID", out filterValues, "ASC", false);
+                filterValues.AddDynamicParams(new { q.maxResultCount });
 
                 // Reads must follow the result-set order of the generated query: the total count
                 // first, then the page rows.
-                using var multi = await con.QueryMultipleAsync(query, new { q.maxResultCount, filterValue = countQuery });
+                using var multi = await con.QueryMultipleAsync(query, filterValues);
                 int totalCount = multi.ReadFirstOrDefault<int>();
                 var items = multi.Read();
 

@@ -49,6 +49,12 @@ public class DocumentUploadEndPoint : EndPointModuleBase
                     var file = request.Form.Files[0];
                     
                     string extention=Path.GetExtension(file.FileName);
+                    // Files land under the public web root, so only documents and images are taken,
+                    // never a page or script the web server would serve as such.
+                    if (request.Form.Files.Any(f => !AllowedExtensions.Contains(Path.GetExtension(f.FileName))))
+                    {
+                        return Results.BadRequest("File type not allowed.");
+                    }
                     string domain="";
                     string name="";
                     
@@ -124,6 +130,11 @@ public class DocumentUploadEndPoint : EndPointModuleBase
             }).WithApiVersionSet(apiVersionSet).MapToApiVersion(1)
             .WithTags("DocumentUpload");
         }
+
+    private static readonly HashSet<string> AllowedExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".pdf", ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".txt", ".csv", ".doc", ".docx", ".xls", ".xlsx"
+    };
 
     private static bool IsWithinFolder(string fullPath, string baseFolder, bool allowSame)
     {

@@ -296,7 +296,7 @@ namespace CustomerLibrary.Features.LedgerGroup.Fetch
                     // The service returns a DataSet in result on success; any other type makes
                     // this cast throw, which the catch below turns into a failure result.
                     ds = (DataSet)result.result;
-                    var wb = new XLWorkbook();
+                    using var wb = new XLWorkbook();
                     // Only the first table of the returned DataSet is exported, to a sheet named
                     // "header"; an empty DataSet throws here and surfaces as
                     // LedgerListFetchFailed.
@@ -346,7 +346,7 @@ namespace CustomerLibrary.Features.LedgerGroup.Fetch
 
                     var ds = new DataSet();
                     ds = (DataSet)result.result;
-                    var wb = new XLWorkbook();
+                    using var wb = new XLWorkbook();
                     // Same export as the full ledger list: first table only, sheet "header", and
                     // an empty DataSet throws into the catch.
                     wb.Worksheets.Add(ds.Tables[0], "header");
