@@ -22,8 +22,9 @@ namespace CustomerLibrary.Services
                 var phScalId = conn.ExecuteScalar<string>("SELECT PHISCALID FROM COMPANY", null, tran);
 
                 // A missing MEMBERSHIP row reads as 0 and is seeded at 1, so the first number
-                // issued is 1.
-                var curNo = conn.ExecuteScalar<int>("Select CurNo from RMD_SEQUENCES where VNAME = 'MEMBERSHIP'", null, tran);
+                // issued is 1. The read locks the row until the transaction ends, so a second
+                // caller waits and reads the number after this one.
+                var curNo = conn.ExecuteScalar<int>("Select CurNo from RMD_SEQUENCES WITH (UPDLOCK, HOLDLOCK) where VNAME = 'MEMBERSHIP'", null, tran);
 
                 if (curNo == 0)
                 {

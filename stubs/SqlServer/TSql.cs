@@ -1,7 +1,7 @@
 // Stand-in for SQL Server: turns the T-SQL the module sends into SQLite statements, rewriting only
-// what SQLite lacks (TOP, NOLOCK, schemas, #temp tables, SELECT INTO, OFFSET/FETCH, MERGE, IF EXISTS,
-// OUTER APPLY, + on strings, keyword arguments of DATEADD/DATEPART/CONVERT, the database's own
-// table-valued functions and procedures).
+// what SQLite lacks (TOP, NOLOCK and UPDLOCK hints, schemas, #temp tables, SELECT INTO, OFFSET/FETCH,
+// MERGE, IF EXISTS, OUTER APPLY, + on strings, keyword arguments of DATEADD/DATEPART/CONVERT, the
+// database's own table-valued functions and procedures).
 using System.Text;
 
 namespace SqlServerStandIn;
@@ -327,8 +327,8 @@ public static class TSql
         for (int i = 0; i < s.Count; i++)
         {
             var t = s[i];
-            // WITH (NOLOCK) and OPTION (RECOMPILE): hints SQLite has no use for.
-            if ((t.Is("WITH") && i + 3 < s.Count && s[i + 1].Is("(") && s[i + 2].Is("NOLOCK") && s[i + 3].Is(")"))
+            // WITH (NOLOCK), WITH (UPDLOCK, ...) and OPTION (RECOMPILE): hints SQLite has no use for.
+            if ((t.Is("WITH") && i + 3 < s.Count && s[i + 1].Is("(") && (s[i + 2].Is("NOLOCK") || s[i + 2].Is("UPDLOCK")))
                 || (t.Is("OPTION") && i + 1 < s.Count && s[i + 1].Is("(")))
             {
                 i = MatchingParen(s, i + 1);

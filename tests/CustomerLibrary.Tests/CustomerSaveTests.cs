@@ -4,6 +4,7 @@ using System.Text.Json;
 using GrpcCacheClientHelper;
 using GrpcCacheClientHelper.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
+using CustomerLibrary.Features.Customers;
 using static CustomerLibrary.Tests.ModuleFixture;
 
 namespace CustomerLibrary.Tests;
@@ -67,15 +68,53 @@ public class CustomerSaveTests(ModuleFixture module)
     }
 
     [Fact]
-    public async Task SaveCustomerProfile_refuses_a_duplicate_mobile_number()
+    public async Task SaveCustomerProfile_refuses_a_duplicate_mobile_number_and_a_request_without_data()
     {
         await module.SaveParty("add", Party("C", "Elina Shop", "9811000031"));
 
         var response = await module.CreateClient().PostAsJsonAsync("/api/v1/saveCustomerProfile", new { mode = "add", data = Party("C", "Another Shop", "9811000031") });
+        var empty = await module.Post("/api/v1/saveCustomerProfile", new { mode = "add" });
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("Duplicate Mobile Number '9811000031' detected.", await response.Content.ReadAsStringAsync());
         Assert.Equal(0, module.Scalar<int>("SELECT COUNT(*) FROM RMD_ACLIST WHERE ACNAME = 'Another Shop'"));
+        Assert.Equal("Object is null", empty.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task SaveCustomerProfile_undoes_the_save_when_a_log_row_fails()
+    {
+        module.Sql("UPDATE SETTING SET ENABLESALES_TARGET = 1; ALTER TABLE Log_PARTY_SALESTARGET RENAME TO Log_PARTY_SALESTARGET_away");
+        try
+        {
+            var saved = await module.SaveParty("add", new { acid = "", customerName = "Ujjwal Traders", mobile = "9811000111", isCustomerLedger = 1, status = 1, AdditionalInfo = new { ledgerStatus = 1 }, customerPartyAccount = new { pType = "C", type = "A" }, salesTarget = new { yearlyTarget = 5000 } });
+
+            Assert.Contains("Log_PARTY_SALESTARGET", saved.GetProperty("message").GetString());
+            Assert.Equal(0, module.Scalar<int>("SELECT COUNT(*) FROM RMD_ACLIST WHERE ACNAME = 'Ujjwal Traders'"));
+        }
+        finally
+        {
+            module.Sql("ALTER TABLE Log_PARTY_SALESTARGET_away RENAME TO Log_PARTY_SALESTARGET; UPDATE SETTING SET ENABLESALES_TARGET = 0");
+        }
+    }
+
+    [Fact]
+    public async Task SyncPartyMaster_reports_a_sync_the_branch_server_refuses()
+    {
+        var url = module.Scalar<string>("SELECT SaveSalesTranBaseUrl FROM SETTING");
+        module.Sql("UPDATE SETTING SET SaveSalesTranBaseUrl = @missing", new { missing = url + "missing/" });
+        try
+        {
+            using var scope = module.Services.CreateScope();
+
+            var response = await scope.ServiceProvider.GetRequiredService<ICustomerService>().SyncPartyMaster("PAHO1");
+
+            Assert.Equal("error", response.status);
+        }
+        finally
+        {
+            module.Sql("UPDATE SETTING SET SaveSalesTranBaseUrl = @url", new { url });
+        }
     }
 
     [Fact]
@@ -228,6 +267,24 @@ public class CustomerSaveTests(ModuleFixture module)
         {
             module.Sql(@"UPDATE SETTING SET EnableShippingAddress = 0, enableOnlinePayment = 0, ENABLESALES_TARGET = 0, AdditionalInfoCompulsoryInPartyMaster = 0,
                          EnableTrnWiseEmailingFeatures = 0, EnableWasteMgtFeatures = 0, DEFAULT_MEMSCHEME_ID = NULL");
+        }
+    }
+
+    [Fact]
+    public async Task A_new_member_without_details_or_end_date_is_saved_until_the_settings_expiry()
+    {
+        module.Sql("UPDATE SETTING SET DEFAULT_MEMSCHEME_ID = 'S9'");
+        try
+        {
+            var member = await module.SaveParty("add", Party("C", "Tara Member", "9811000121", new { ledgerStatus = 1, createMember = 1, membershipInfo = new { gender = "F" } }));
+            var bare = await module.SaveParty("add", Party("C", "Uma Member", "9811000122", new { ledgerStatus = 1, createMember = 1 }));
+
+            Assert.Equal(DateTime.Today.AddMonths(12), module.Scalar<DateTime>("SELECT VALIDITY FROM MEMBERSHIP WHERE MEMID = @memid", new { memid = CustId(member) }));
+            Assert.Equal(1, module.Scalar<int>("SELECT ISMEMBER FROM MEMBERSHIP WHERE MEMID = @memid", new { memid = CustId(bare) }));
+        }
+        finally
+        {
+            module.Sql("UPDATE SETTING SET DEFAULT_MEMSCHEME_ID = NULL");
         }
     }
 

@@ -66,9 +66,12 @@ namespace CustomerLibrary.Features.Customers
                         END
                         ELSE 31.0 
                         END, DATEADD(MONTH,CAST(@monthsToAdd AS INT),GETDATE())) ExpiryDate";
-            con.ExecuteScalar<string>(expireDateQuery,
-                new { monthsToAdd = validity }, tran);
-            string? memberEndDateOnly = saveMem?.membsershipEndDate?.ToString();
+            var expiryDate = con.ExecuteScalar<DateTime>(expireDateQuery,
+                new { monthsToAdd = validity }, tran).Date;
+            // A missing end date takes the expiry, written back so the membership update that
+            // follows in the same save stores it too.
+            if (saveMem != null) saveMem.membsershipEndDate ??= expiryDate;
+            string? memberEndDateOnly = (saveMem?.membsershipEndDate ?? expiryDate).ToString("yyyy-MM-dd");
             var member = new TMember();
 
             // Only a real membership needs a scheme and may take its number from the loyalty app.
@@ -99,12 +102,12 @@ namespace CustomerLibrary.Features.Customers
                 }
                 member.REG_DATE = DateTime.Today;
                 member.ValidateSchemeID = schemeId;
-                member.GENDER = saveMem.gender;
-                member.DOB = saveMem.dateOfBirth;
-                member.WAD = saveMem.weddingAniversary;
-                member.OFFICE = saveMem.workingOrganization;
+                member.GENDER = saveMem?.gender;
+                member.DOB = saveMem?.dateOfBirth;
+                member.WAD = saveMem?.weddingAniversary;
+                member.OFFICE = saveMem?.workingOrganization;
                 // A missing end date becomes DateTime(0), i.e. 0001-01-01.
-                member.VALIDITY = saveMem.membsershipEndDate ?? new DateTime(0);
+                member.VALIDITY = saveMem?.membsershipEndDate ?? new DateTime(0);
 
             }
             // The row is built for every customer, so each saveMem value is null-guarded here.
@@ -123,7 +126,7 @@ namespace CustomerLibrary.Features.Customers
                 ACTIVATE = conUser.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null ? saveObj.customerInfo.CustomerStatus : saveObj.AdditionalInfo.ledgerStatus,
                 ISACTIVE = saveObj.status,
                 ACCOUNT = saveObj.customerPartyAccount.acid,
-                REG_DATE = (saveMem?.membershipStartDate ?? DateTime.Today).ToUniversalTime().Date,
+                REG_DATE = (saveMem?.membershipStartDate ?? DateTime.Today).Date,
                 VALIDITY = memberEndDateOnly,
                 ValidateSchemeID = string.IsNullOrEmpty(saveMem?.membershipScheme) ? schemeId : saveMem?.membershipScheme,
                 GENDER = saveMem?.gender,
@@ -155,7 +158,7 @@ namespace CustomerLibrary.Features.Customers
                             SCHEMEID, ACTIVATE, ISACTIVE, CustAccount, REG_DATE, EDATE, VALIDITY, GENDER, DOB, WAD, OFFICE, BARCODE, DEG, CNO,HasLedger,DIV,CustomerType,SALESMANID,CATEGORY, trnUser, Origin)
                         VALUES(
                             @MEMID, @CUSTNAME, @ADDRESS, @PANNO, @PHONE, @MOBILENO, @EMAIL, convert(float,getdate()), 
-                            @MOBILENO_REG_IN, @ACCOUNT, @ISMEMBER, @ValidateSchemeID, @ACTIVATE, 1, @ACCOUNT, 
+                            @MOBILENO_REG_IN, @ACCOUNT, @ISMEMBER, @ValidateSchemeID, @ACTIVATE, @ISACTIVE, @ACCOUNT, 
                             @REG_DATE, @EDATE, @VALIDITY, @GENDER, @DOB, @WAD, @OFFICE, @BARCODE, @DEG, @CNo, @HasLedger,@DIV,@CustomerType,@SALESMANID,@CATEGORY, @trnUser, @Origin)";
             var result = con.Execute(
                 membershipQuery, mem, tran);

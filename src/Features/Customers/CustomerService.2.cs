@@ -21,13 +21,12 @@ namespace CustomerLibrary.Features.Customers
         public async Task<FunctionResponse> SaveCustomer(FunctionRequest<Customer> saveObject)
         {
             // These reads use null-conditional access so they are safe before the null check
-            // below. However, the line that reads AdditionalInfo from saveObj does not check data
-            // or AdditionalInfo for null, so a request with null data throws before any
-            // transaction exists.
+            // below, which turns away a request with no data. A missing AdditionalInfo gets as far
+            // as the transaction, whose catch reports it.
             string mode = saveObject?.mode;
             string terminal = saveObject?.terminal;
             var saveObj = saveObject?.data;
-            if (saveObject == null)
+            if (saveObj == null)
             {
                 return new FunctionResponse
                 {
@@ -42,7 +41,7 @@ namespace CustomerLibrary.Features.Customers
             var conUser = DbHelper.settings;
             AdditionalInfo addInfo = new AdditionalInfo();
             addInfo = saveObj.AdditionalInfo;
-            MemberCustomer? saveMem = addInfo.membershipInfo;
+            MemberCustomer? saveMem = addInfo?.membershipInfo;
             using (SqlConnection con = new SqlConnection(constr))
             {
                 con.Open();
@@ -285,7 +284,7 @@ namespace CustomerLibrary.Features.Customers
                             };
                         }
                         var activityLogdataObj = Newtonsoft.Json.JsonConvert.SerializeObject(new { CustomerId = saveObj.custId, accountID = saveObj.acid });
-                        SetUserActivityLogCL("Admin", tran, Session.SessionId, "Chart of Account", mode, activityLogdataObj);
+                        SetUserActivityLogCL(DbHelper.ConUser.user, tran, Session.SessionId, "Chart of Account", mode, activityLogdataObj);
                         query = "Chart Of Accounts is saved Successfully";
                     }
 

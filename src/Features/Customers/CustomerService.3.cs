@@ -54,19 +54,22 @@ namespace CustomerLibrary.Features.Customers
                     dynamic obj = new ExpandoObject();
                     obj.data = data;
 
-                    var client = new HttpClient();
+                    using var client = new HttpClient();
                     client.BaseAddress = new Uri(baseUrl);
                     client.DefaultRequestHeaders.Accept.Clear();
                     var data1 = JsonConvert.SerializeObject(obj);
                     
                     var content = new StringContent(data1, System.Text.Encoding.UTF8, "application/json");
-                    HttpResponseMessage response = await client.PostAsync("api/syncPartyMasterToBranchDatabase", content);
+                    using HttpResponseMessage response = await client.PostAsync("api/syncPartyMasterToBranchDatabase", content);
 
-                    // A non-success HTTP status is not treated as an error; the method still
-                    // reports the sync as successful.
+                    // A non-success HTTP status means the branch database did not take the party.
                     if (response.IsSuccessStatusCode)
                     {
                         Console.WriteLine("Successful POST request");
+                    }
+                    else
+                    {
+                        return new FunctionResponse { status = "error", result = "Failed to sync the Party to other divisions." };
                     }
                 }
                 return new FunctionResponse { status = "ok", result = "Account synced successfully." };

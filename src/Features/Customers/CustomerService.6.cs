@@ -462,6 +462,7 @@ namespace CustomerLibrary.Features.Customers
                     try
                     {
                         int newStatus;
+                        int updated;
                         // Customers keep their active flag in Membership keyed by memid, and every
                         // other type keeps it in RMD_ACLIST keyed by ACID. The same acid value is
                         // matched against whichever key applies.
@@ -476,10 +477,11 @@ namespace CustomerLibrary.Features.Customers
 
                             // Any stored value other than 0 counts as active and becomes 0; only 0
                             // becomes 1. A missing row reads as 0 through ExecuteScalarAsync<int>,
-                            // so it turns into 1, and the update then touches no rows.
+                            // so it turns into 1, and the update then touches no rows, which is
+                            // reported as not found.
                             newStatus = currentStatus == 0 ? 1 : 0;
 
-                            await connection.ExecuteAsync(@"
+                            updated = await connection.ExecuteAsync(@"
                             UPDATE Membership 
                             SET Activate = @NewStatus 
                             WHERE memid = @acid",
@@ -498,11 +500,15 @@ namespace CustomerLibrary.Features.Customers
 
                             newStatus = currentStatus == 0 ? 1 : 0;
 
-                            await connection.ExecuteAsync(@"
+                            updated = await connection.ExecuteAsync(@"
                             UPDATE RMD_ACLIST 
                             SET ACTIVATE = @NewStatus 
                             WHERE ACID = @acid",
                                 new { NewStatus = newStatus, acid });
+                        }
+                        if (updated == 0)
+                        {
+                            return new FunctionResponse { status = "error", result = $"{customerMessage} not found." };
                         }
                         // The cache sync is started without being awaited, so the response can
                         // return before it finishes, and any failure in it never reaches the catch

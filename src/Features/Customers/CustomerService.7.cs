@@ -176,7 +176,7 @@ namespace CustomerLibrary.Features.Customers
             await conn.ExecuteAsync(q, new { logAction = new DbString { Value = action, IsAnsi = true, Length = 250 }, logUser = new DbString { Value = CustomerLibrary.Common.Helpers.DbHelper.ConUser.user, IsAnsi = true, Length = 250 }, customerId = new DbString { Value = customerId, IsAnsi = true, Length = 250 } }, transaction: tran);
         }
 
-        public async void SavePartyAdditionalInfoLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
+        public void SavePartyAdditionalInfoLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
         {
             string q = @"INSERT INTO Log_PARTY_ADDITIONALINFO (
                         ACID, CONTACTNAME, CCONTACT_A, CDESIGNATION, CCONTACT_B,
@@ -194,7 +194,7 @@ namespace CustomerLibrary.Features.Customers
             conn.Execute(q, new { logAction = new DbString { Value = action, IsAnsi = true, Length = 250 }, logUser = new DbString { Value = CustomerLibrary.Common.Helpers.DbHelper.ConUser.user, IsAnsi = true, Length = 250 }, acid = new DbString { Value = acid, IsAnsi = true, Length = 250 } }, transaction: tran);
         }
 
-        public async void SaveCustomerLocationLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
+        public void SaveCustomerLocationLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
         {
             string q = @"INSERT INTO Log_Location (
                 NAME, ADDRESS, PHONE, REMARKS, DIVISION, 
@@ -216,7 +216,7 @@ namespace CustomerLibrary.Features.Customers
             conn.Execute(q, new { logAction = new DbString { Value = action, IsAnsi = true, Length = 250 }, logUser = new DbString { Value = CustomerLibrary.Common.Helpers.DbHelper.ConUser.user, IsAnsi = true, Length = 250 }, acid = new DbString { Value = acid, IsAnsi = true, Length = 250 } }, transaction: tran);
         }
 
-        public async void SaveRmdAclistBankListLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
+        public void SaveRmdAclistBankListLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
         {
             string q = @"INSERT INTO  Log_RMD_ACLIST_BANKLIST (
                 ACID, BANKCODE, BANKNAME, BANKACCOUNTNUMBER, BANKACCOUNTNAME, ISDEFAULT,
@@ -234,7 +234,7 @@ namespace CustomerLibrary.Features.Customers
             conn.Execute(q, new { logAction = new DbString { Value = action, IsAnsi = true, Length = 250 }, logUser = new DbString { Value = CustomerLibrary.Common.Helpers.DbHelper.ConUser.user, IsAnsi = true, Length = 250 }, acid = new DbString { Value = acid, IsAnsi = true, Length = 250 } }, transaction: tran);
         }
 
-        public async void SavePartySalesTargetLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
+        public void SavePartySalesTargetLog(SqlConnection conn, SqlTransaction tran, string acid, string action)
         {
             string q = @"INSERT INTO  Log_PARTY_SALESTARGET (
                 ACID, PHISCALID, TARGET_AMOUNT, SHARWAN, BHADRA, ASHWIN, KARTIK, MANGSHIR, PAUSH, MAGH, FALGUN, CHAITRA, BAISHAKH, JESTHA, ASHAD, STAMP, TRNUSER,

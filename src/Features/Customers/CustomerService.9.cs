@@ -170,10 +170,11 @@ namespace CustomerLibrary.Features.Customers
                         SELECT p.ACID,p.VoucherTypeID,e.VoucherType, e.VoucherName, p.Email FROM PartyEmails p inner join EmailVchrType e on e.ID = p.VoucherTypeID WHERE ACID = @acid";
                     var partyEmails = await dbConnection.QueryAsync<PartyEmails>(partyEmailSql, new { acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
 
-                    // This runs synchronously, unlike the other queries. ExecuteScalar<int> yields
+                    // This runs synchronously, unlike the other queries. It reads the membership by
+                    // CUSTID, the member linked to the account for "V". ExecuteScalar<int> yields
                     // 0 when no membership row exists, so ledgerStatus defaults to 0 for accounts
                     // that are not members.
-                    var statusLedger = dbConnection.ExecuteScalar<int>("Select activate as ledgerStatus from Membership where MEMID=@acid", new { acid = new DbString { Value = acid, Length = 200, IsAnsi = true } });
+                    var statusLedger = dbConnection.ExecuteScalar<int>("Select activate as ledgerStatus from Membership where MEMID=@acid", new { acid = new DbString { Value = customerInfo.CUSTID, Length = 200, IsAnsi = true } });
 
                     if(additionalInfo != null)
                     {

@@ -88,10 +88,9 @@ public partial class CustomerService : ICustomerService
             field = "SUM(ISNULL(CRAMNT,0) - ISNULL(DRAMNT,0))";
         }
         else { return 0; }
-        // The sum is formatted with 'N2' (e.g. 1234.5 becomes "1,234.50") and then read back as a
-        // decimal by ExecuteScalar, so the group separator must parse under the current culture.
-        // It is scoped to the signed-in user's fiscal year only.
-        var sql = $"SELECT Format(CONVERT(DECIMAL(32, 2), {field}),'N2') balance FROM RMD_TRNTRAN WHERE A_ACID = @acid and phiscalid = @phiscalId";
+        // The sum is rounded to two decimals and read back as a decimal. It is scoped to the
+        // signed-in user's fiscal year only.
+        var sql = $"SELECT CONVERT(DECIMAL(32, 2), {field}) balance FROM RMD_TRNTRAN WHERE A_ACID = @acid and phiscalid = @phiscalId";
 
         var balance = con.ExecuteScalar<decimal>(sql, new { acid = acid, phiscalId = DbHelper.ConUser.userProfile.PhiscalYearInfo.PhiscalID });
         return balance;

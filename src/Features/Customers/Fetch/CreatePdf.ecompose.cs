@@ -238,10 +238,6 @@ public class CreatePdfEndPoint : EndPointModuleBase
     public record CustomerAllPagedQuery(string ptype, int currentPage, int maxResultCount, string sort, string filters, int? isAccounts, string path, bool? isPrimaryVendor, string status) : IRequest<Result<FunctionResponse>>;
     public record MainSubLedgerPagedQuery(string ptype, int currentPage, int maxResultCount, string sort, string filters, int? isAccounts) : IRequest<Result<FunctionResponse>>;
     public record ContractPriceInPartyMasterQuery(string acid) : IRequest<Result<FunctionResponse>>;
-    /// <summary>
-    /// Unlike the other handlers, this one returns success without checking
-    /// FunctionResponse.status, so a service "error" response reaches the client as 200.
-    /// </summary>
     public class CustomerAllQueryHandler : IRequestHandler<CustomerAllQuery, Result<FunctionResponse>>
     {
         private readonly ICustomerService _customerService;
@@ -259,6 +255,10 @@ public class CreatePdfEndPoint : EndPointModuleBase
             try
             {
                 var result = await _customerService.GetAllCustomer(request.ptype, request.isAccounts, request.path);
+                if (result.status == "error")
+                {
+                    return Result.Failure<FunctionResponse>(new Error("400", result.result.ToString()));
+                }
                 return Result.Success(result);
             }
             catch (Exception ex)
