@@ -188,8 +188,7 @@ public class TermsAndConditionsService : ITermsAndConditionsService
             {
                 string sql = "SELECT ID, Label, TermsAndConditions FROM PO_TermsAndConditions";
 
-                DynamicParameters filterValues;
-                string query = CL_PagingHelper.GetNewPagedQuery(sql, currentPage, pageSize,  filters, sort, "ID", out filterValues, "ASC", false);
+                string query = CL_PagingHelper.GetNewPagedQuery(sql, currentPage, pageSize,  filters, sort, "ID", out DynamicParameters filterValues, "ASC", false);
                 filterValues.AddDynamicParams(new { q.maxResultCount });
 
                 // Reads must follow the result-set order of the generated query: the total count
