@@ -146,7 +146,7 @@ namespace CustomerLibrary.Features.Customers
                         WAD, OFFICE, BARCODE, DEG, CNO,
                         HasLedger, DIV, CustomerType, SALESMANID, CATEGORY,
                         -- Log Specific Columns
-                        getDate(), @logAction, @logUser, (SELECT ISNULL(MAX(LOGID), 0) + 1 FROM _LOG_MEMBERSHIP)
+                        getDate(), @logAction, @logUser, (SELECT ISNULL(MAX(LOGID), 0) + 1 FROM _LOG_MEMBERSHIP WITH (UPDLOCK, HOLDLOCK))
                     FROM membership where memid = @memid";
 
             await conn.ExecuteAsync(q, new { logAction = new DbString { Value = action, IsAnsi = true, Length = 250 }, logUser = new DbString { Value = CustomerLibrary.Common.Helpers.DbHelper.ConUser.user, IsAnsi = true, Length = 250 }, memid = new DbString { Value = memid, IsAnsi = true, Length = 25 } }, transaction: tran);
