@@ -52,15 +52,14 @@ public async Task<FunctionResponse> CheckDuplicateValidation(CustomerValidateDto
     if (param == null)
         return new FunctionResponse { status = "error", result = "Party Details Missing" };
 
-    string x = param.pType;
     // Any pType other than "C", including null, is treated as Vendor.
-    var party = x?.ToUpper() == "C" ? "Customer" : "Vendor";
+    var party = param.pType?.ToUpper() == "C" ? "Customer" : "Vendor";
     using var con = new SqlConnection(GetConnectionString());
     try
     {
-        var conUser = DbHelper.settings;
+        var settings = DbHelper.settings;
 
-        var response = await DuplicateMobileValidation(param, conUser, con);
+        var response = await DuplicateMobileValidation(param, settings, con);
 
 
         // The flags only move from false to true, so a later check cannot clear an earlier result.
@@ -75,7 +74,7 @@ public async Task<FunctionResponse> CheckDuplicateValidation(CustomerValidateDto
         // party, while other companies require it for vendors only. Overseas parties are always
         // exempt. The goto jumps past every VAT duplicate check, but the name check after the skip
         // label still runs.
-        if ((conUser.CompanyType.ToUpper() == "B2B" || party == "Vendor") && string.IsNullOrEmpty(param?.vatNo) && param?.isOverseas == 0)
+        if ((settings.CompanyType.ToUpper() == "B2B" || party == "Vendor") && string.IsNullOrEmpty(param?.vatNo) && param?.isOverseas == 0)
         {
             isError = true;
             message.Append("VAT Number is mandatory. ");
@@ -89,7 +88,7 @@ public async Task<FunctionResponse> CheckDuplicateValidation(CustomerValidateDto
         // In mode 0 any active record with this VAT number blocks the save, whatever its name.
         // MEMBERSHIP is checked first, and RMD_ACLIST is queried only when MEMBERSHIP has no
         // match.
-        if (conUser.EnableDuplicateVATforParty == 0)
+        if (settings.EnableDuplicateVATforParty == 0)
         {
             if (!string.IsNullOrEmpty(param?.vatNo)  && param?.isOverseas == 0)
             {
@@ -119,7 +118,7 @@ public async Task<FunctionResponse> CheckDuplicateValidation(CustomerValidateDto
 
         // In mode 1, the same name with the same VAT is a hard error, and the same VAT under a
         // different name is only an alert. Both lookups run, so one request can report both.
-        if (conUser.EnableDuplicateVATforParty == 1)
+        if (settings.EnableDuplicateVATforParty == 1)
         {
             if (!string.IsNullOrEmpty(param?.vatNo) && param?.isOverseas == 0)
             {
@@ -174,7 +173,7 @@ public async Task<FunctionResponse> CheckDuplicateValidation(CustomerValidateDto
         // In mode 2, a name, VAT and address match in RMD_ACLIST is an error. A name and VAT match
         // found only in MEMBERSHIP is just an alert, so the same party can be registered at
         // another address. A null address is compared as an empty string on both sides.
-        if (conUser.EnableDuplicateVATforParty == 2)
+        if (settings.EnableDuplicateVATforParty == 2)
         {
             if (!string.IsNullOrEmpty(param?.vatNo) && param?.isOverseas == 0)
             {
@@ -231,7 +230,7 @@ public async Task<FunctionResponse> CheckDuplicateValidation(CustomerValidateDto
             isError = true;
             message.Append($"{party} Name is mandatory. ");
         }
-        else if (party == "Vendor" || conUser.CompanyType.ToUpper() == "B2B")
+        else if (party == "Vendor" || settings.CompanyType.ToUpper() == "B2B")
         {
             var dupNameMem = await con.ExecuteScalarAsync<int>("""
                     SELECT COUNT(*) FROM MEMBERSHIP WHERE ISACTIVE = 1 AND FNAME = @name 
@@ -282,7 +281,7 @@ public async Task<FunctionResponse> CheckDuplicateValidation(CustomerValidateDto
 /// disabled it. It returns flags and text for the caller to merge, and it never short-circuits the
 /// caller.
 /// </summary>
-private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(CustomerValidateDto party, SystemSettings setting, SqlConnection con, SqlTransaction tran = null)
+private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(CustomerValidateDto party, SystemSettings settings, SqlConnection con, SqlTransaction tran = null)
 {
 
     var response = new DuplicateValidationResponseDTO();
@@ -296,9 +295,9 @@ private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(Cus
     {
         filterMemid = @"AND memid <> @memid";
     }
-    if (party.pType?.ToUpperInvariant() == "C" && !setting.DisableCustomerMobileNoValidation)
+    if (party.pType?.ToUpperInvariant() == "C" && !settings.DisableCustomerMobileNoValidation)
     {
-        if (setting.CompulsoryMobileNoInput && string.IsNullOrWhiteSpace(party.mobile))
+        if (settings.CompulsoryMobileNoInput && string.IsNullOrWhiteSpace(party.mobile))
         {
             response.isError = true;
             response.message.Append("Mobile Number is mandatory for Customer. ");
@@ -308,7 +307,7 @@ private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(Cus
 
         // When a mobile number is compulsory, null and empty compare as equal. Otherwise only rows
         // whose stored mobile is non-blank can match, so blank mobiles never count as duplicates.
-        if (setting.CompulsoryMobileNoInput)
+        if (settings.CompulsoryMobileNoInput)
         {
             mobileFilter = @"AND isnull(MOBILE,'') = isnull(@mobile, '')";
         }
@@ -324,7 +323,7 @@ private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(Cus
         // it applies.
         if (!string.IsNullOrEmpty(party.mobile))
         {
-            var memSameNull = await con.ExecuteScalarAsync<int>(@"SELECT COUNT(*) FROM MEMBERSHIP WHERE ISACTIVE = 1 " + mobileFilter + " AND FNAME = @name " + filterMemid,
+            var memSameName = await con.ExecuteScalarAsync<int>(@"SELECT COUNT(*) FROM MEMBERSHIP WHERE ISACTIVE = 1 " + mobileFilter + " AND FNAME = @name " + filterMemid,
                 new
                 {
                     name = party.customerName?.Trim(),
@@ -333,7 +332,7 @@ private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(Cus
                     memid = party.custId
                 }, tran);
 
-            var x = await con.ExecuteScalarAsync<int>(@"SELECT COUNT(*) FROM RMD_ACLIST WHERE ISACTIVE = 1 " + mobileFilter + " AND ACNAME = @name " + filterAcid,
+            var acSameName = await con.ExecuteScalarAsync<int>(@"SELECT COUNT(*) FROM RMD_ACLIST WHERE ISACTIVE = 1 " + mobileFilter + " AND ACNAME = @name " + filterAcid,
                 new
                 {
                     name = party.customerName?.Trim(),
@@ -344,7 +343,7 @@ private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(Cus
 
             // The same name with the same mobile is always an error, whatever
             // AllowDuplicateCustomerMobileNo says.
-            if (memSameNull > 0 || x > 0)
+            if (memSameName > 0 || acSameName > 0)
             {
                 response.isError = true;
                 response.message.Append($"Customer with Name '{party.customerName?.Trim()}' and Mobile Number '{party.mobile?.Trim()}' already exists.");
@@ -374,7 +373,7 @@ private async Task<DuplicateValidationResponseDTO> DuplicateMobileValidation(Cus
             // is 0. Any other value downgrades it to a confirm alert.
             if (memDup > 0 || dup > 0)
             {
-                if (setting.AllowDuplicateCustomerMobileNo == 0)
+                if (settings.AllowDuplicateCustomerMobileNo == 0)
                 {
                     response.isError = true;
                     response.message.Append($"Duplicate Mobile Number '{party.mobile?.Trim()}' detected. ");

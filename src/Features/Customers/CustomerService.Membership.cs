@@ -14,7 +14,7 @@ namespace CustomerLibrary.Features.Customers
 {
     public partial class CustomerService : ICustomerService
     {
-        public async Task<FunctionResponse> SaveMembership(SqlConnection con, SqlTransaction tran, Customer saveObj, MemberCustomer? saveMem, string terminal, SystemSettings conUser)
+        public async Task<FunctionResponse> SaveMembership(SqlConnection con, SqlTransaction tran, Customer saveObj, MemberCustomer? saveMem, string terminal, SystemSettings settings)
         {
             // An existing MEMBERSHIP row for this account counts as success, and nothing is
             // inserted, so calling this again for an already registered customer returns "ok"
@@ -42,18 +42,18 @@ namespace CustomerLibrary.Features.Customers
                 }
             }
 
-            var library = new CustomerDataAccess();
+            var dataAccess = new CustomerDataAccess();
             var prefix = con.ExecuteScalar<string>(@"SELECT INITIAL FROM COMPANY", null, tran);
             var schemeId = string.Empty;
             // A new member number is drawn whether or not createMember is set. Its RefNo becomes
             // MEMID and, when no customer code is given, CNO as well.
-            var lastMemberId = library.GetNewMembershipId(prefix, con, tran, terminal);
+            var lastMemberId = dataAccess.GetNewMembershipId(prefix, con, tran, terminal);
             // A scheme on the customer wins; otherwise the company default from SETTING is used.
             // This may still be empty, which only blocks the save when a member is being created.
             schemeId = string.IsNullOrEmpty(saveObj.SCHEMEID) ? con.ExecuteScalar<string>(@"SELECT DEFAULT_MEMSCHEME_ID from SETTING", null, tran) : saveObj.SCHEMEID;
             // The expiry period is multiplied by 12 to give months, e.g. 1.5 becomes 18 and 2
             // becomes 24.
-            var validity = conUser.MembershipExpiryPeriod * 12;
+            var validity = settings.MembershipExpiryPeriod * 12;
             // Whole months are added to today first. Any fractional month is then turned into days
             // using the length of the month landed on: 30 for Apr, Jun, Sep and Nov, 28 or 29 for
             // February by the Gregorian leap rule, and 31 otherwise. For example, 0.5 of a 30-day
@@ -90,7 +90,7 @@ namespace CustomerLibrary.Features.Customers
 
                 // With the loyalty app on, the app's id replaces the generated RefNo. Any non-"ok"
                 // reply from the app is returned to the caller unchanged, and nothing is inserted.
-                if (conUser.ENABLE_LOYALTY_APP == 1)
+                if (settings.ENABLE_LOYALTY_APP == 1)
                 {
                     var lastMemberIdGenerate = await GetMemInfoFromLoyalityApp(con, tran, saveObj, saveMem);
                     if (lastMemberIdGenerate.status != "ok")
@@ -123,7 +123,7 @@ namespace CustomerLibrary.Features.Customers
                 MOBILENO = saveObj.mobile,
                 EMAIL = saveObj.email,
                 MOBILENO_REG_IN = saveObj.mobile,
-                ACTIVATE = conUser.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null ? saveObj.customerInfo.CustomerStatus : saveObj.AdditionalInfo.ledgerStatus,
+                ACTIVATE = settings.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null ? saveObj.customerInfo.CustomerStatus : saveObj.AdditionalInfo.ledgerStatus,
                 ISACTIVE = saveObj.status,
                 ACCOUNT = saveObj.customerPartyAccount.acid,
                 REG_DATE = (saveMem?.membershipStartDate ?? DateTime.Today).Date,
@@ -180,7 +180,7 @@ namespace CustomerLibrary.Features.Customers
 
         }
 
-        public async Task<FunctionResponse> UpdateMembership(SqlConnection con, SqlTransaction tran, Customer saveObj, MemberCustomer? saveMem, SystemSettings conUser)
+        public async Task<FunctionResponse> UpdateMembership(SqlConnection con, SqlTransaction tran, Customer saveObj, MemberCustomer? saveMem, SystemSettings settings)
         {
             // The log entry is written before any field changes, inside the same transaction.
             await SaveMembershipLog(tran.Connection, tran, saveObj.custId, "edit");
@@ -227,12 +227,12 @@ namespace CustomerLibrary.Features.Customers
 
 
             // REG_DATE takes the membership start date, or today as yyyy-MM-dd when none is given.
-            string? memberEndDateOnly = saveMem?.membershipStartDate?.ToString() ?? DateTime.Today.ToString("yyyy-MM-dd");
+            string? memberStartDateOnly = saveMem?.membershipStartDate?.ToString() ?? DateTime.Today.ToString("yyyy-MM-dd");
             var div = saveObj?.customerInfo?.Branch;
             // With both division-wise listing flags on and waste management off, DIV holds every
             // division of the party account joined by commas, e.g. "D1,D2". With no divisions it
             // falls back to the customer's branch, and later to the user's division.
-            if (conUser.DIVISIONWISEACLISTING == 1 && conUser.DivisionWiseCustomerListing == 1 && conUser.EnableWasteMgtFeatures == 0)
+            if (settings.DIVISIONWISEACLISTING == 1 && settings.DivisionWiseCustomerListing == 1 && settings.EnableWasteMgtFeatures == 0)
             {
                 div = saveObj.customerPartyAccount?.divList?.Any() == true ? string.Join(",", saveObj.customerPartyAccount.divList.Select(x => x.div)) : null;
                 div = div ?? saveObj?.customerInfo?.Branch;
@@ -279,10 +279,10 @@ namespace CustomerLibrary.Features.Customers
                     mobile = saveObj.mobile,
                     email = saveObj.email,
                     cNo = saveObj.customerCode,
-                    ledgerStatus = conUser.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null ? saveObj.customerInfo.CustomerStatus : saveObj.AdditionalInfo.ledgerStatus,
+                    ledgerStatus = settings.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null ? saveObj.customerInfo.CustomerStatus : saveObj.AdditionalInfo.ledgerStatus,
                     status = saveObj.status,
                     custId = saveObj.custId,
-                    REG_DATE = memberEndDateOnly,
+                    REG_DATE = memberStartDateOnly,
                     VALIDITY = saveMem?.membsershipEndDate?.ToString("yyyy-MM-dd"),
                     gender = saveMem?.gender,
                     dateOfBirth = saveMem?.dateOfBirth,

@@ -38,9 +38,8 @@ namespace CustomerLibrary.Features.Customers
             string query = string.Empty;
             string? acid = string.Empty;
             string constr = GetConnectionString();
-            var conUser = DbHelper.settings;
-            AdditionalInfo addInfo = new AdditionalInfo();
-            addInfo = saveObj.AdditionalInfo;
+            var settings = DbHelper.settings;
+            AdditionalInfo addInfo = saveObj.AdditionalInfo;
             MemberCustomer? saveMem = addInfo?.membershipInfo;
             using (SqlConnection con = new SqlConnection(constr))
             {
@@ -50,9 +49,9 @@ namespace CustomerLibrary.Features.Customers
                 {
                     // When central master creation is on, the connection switches to the central
                     // database while the transaction is open, so every write below lands there.
-                    if (conUser.EnableCentralMasterCreation == 1 && !string.IsNullOrEmpty(conUser.CentralDb))
+                    if (settings.EnableCentralMasterCreation == 1 && !string.IsNullOrEmpty(settings.CentralDb))
                     {
-                        con.ChangeDatabase(conUser.CentralDb);
+                        con.ChangeDatabase(settings.CentralDb);
                     }
                     string party = string.Empty;
                     // Only pType "C" or "V" is a party. Any other value, including null, is saved
@@ -67,7 +66,7 @@ namespace CustomerLibrary.Features.Customers
                             saveObj.customerPartyAccount.acType = "PA";
                         }
 
-                        var partyValidationResult = await PartyValidation(tran, con, saveObject, conUser, party);
+                        var partyValidationResult = await PartyValidation(tran, con, saveObject, settings, party);
                         if (partyValidationResult.status != "ok") return partyValidationResult;
 
                         if (saveObj.customerPartyAccount?.pType == "C")
@@ -95,12 +94,12 @@ namespace CustomerLibrary.Features.Customers
                         {
                             // AddParty receives acid and errorMsg by value and ignores any values
                             // it produces. After this call, only saveObj is read for the new acid.
-                            var addPartyResult = await AddParty(con, tran, conUser, constr, saveObj, saveMem, addInfo, acid, errorMsg, party, mode, terminal);
+                            var addPartyResult = await AddParty(con, tran, settings, constr, saveObj, saveMem, addInfo, acid, errorMsg, party, mode, terminal);
                             if (addPartyResult.status != "ok") return addPartyResult;
                         }
                         else if (mode.ToLower() == "edit")
                         {
-                            var updateResult = await UpdateParty(con, tran, conUser, constr, saveObj, saveMem, addInfo, acid, errorMsg, party, mode);
+                            var updateResult = await UpdateParty(con, tran, settings, constr, saveObj, saveMem, addInfo, acid, errorMsg, party, mode);
                             if (updateResult.status != "ok") return updateResult;
                         }
                         else
@@ -116,9 +115,9 @@ namespace CustomerLibrary.Features.Customers
                         // Customers always pass this check.
                         if (saveObj.customerPartyAccount?.pType != "V" || saveObj.AdditionalInfo.isCommon != 0)
                         {
-                            var membershipResult = await SaveMembership(con, tran, saveObj, saveMem, terminal, conUser);
+                            var membershipResult = await SaveMembership(con, tran, saveObj, saveMem, terminal, settings);
                             if (membershipResult.status != "ok") return membershipResult;
-                            if (conUser.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null)
+                            if (settings.EnableWasteMgtFeatures == 1 && saveObj.customerInfo != null)
                             {
                                 var customerDetailInfoResult = await SaveCustomerDetailInfo(tran, mode, saveObj);
                                 if (customerDetailInfoResult.status != "ok") return customerDetailInfoResult;
@@ -134,15 +133,15 @@ namespace CustomerLibrary.Features.Customers
                             }
                         }
 
-                        var partyMembership = await UpdateMembership(con, tran, saveObj, saveMem, conUser);
+                        var partyMembership = await UpdateMembership(con, tran, saveObj, saveMem, settings);
                         if (partyMembership.status != "ok") return partyMembership;
 
-                        if (conUser.EnableDocumentUploadInParty == 1 || conUser.EnableWasteMgtFeatures == 1)
+                        if (settings.EnableDocumentUploadInParty == 1 || settings.EnableWasteMgtFeatures == 1)
                         {
                             // Documents are keyed by acid, and by custId when there is no acid,
                             // such as for a customer without a ledger.
-                            string app = string.IsNullOrEmpty(saveObj.acid) ? saveObj.custId : saveObj.acid;
-                            SaveFileNameForDocumentUpload(tran, saveObj.documentUpload, app, mode);
+                            string documentKey = string.IsNullOrEmpty(saveObj.acid) ? saveObj.custId : saveObj.acid;
+                            SaveFileNameForDocumentUpload(tran, saveObj.documentUpload, documentKey, mode);
                         }
 
                         // Contacts, shipping addresses, bank details, sales targets and additional
@@ -150,7 +149,7 @@ namespace CustomerLibrary.Features.Customers
                         // are keyed by acid.
                         if (saveObj.isCustomerLedger == 1)
                         {
-                            if (conUser.AdditionalInfoCompulsoryInPartyMaster == 1 && saveObj.isCustomerLedger == 1)
+                            if (settings.AdditionalInfoCompulsoryInPartyMaster == 1 && saveObj.isCustomerLedger == 1)
                             {
                                 if (saveObj.contactPerson != null && !SaveContactPerson(constr, saveObj.contactPerson, saveObj.acid, tran))
                                 {
@@ -163,7 +162,7 @@ namespace CustomerLibrary.Features.Customers
                             }
 
 
-                            if (conUser.EnableShippingAddress == 1)
+                            if (settings.EnableShippingAddress == 1)
                             {
                                 if (saveObj.shippingAdresses != null)
                                 {
@@ -190,12 +189,12 @@ namespace CustomerLibrary.Features.Customers
                             }
 
 
-                            if (conUser.enableOnlinePayment == 1 && saveObj.bankInformation != null && saveObj.bankInformation.Count > 0)
+                            if (settings.enableOnlinePayment == 1 && saveObj.bankInformation != null && saveObj.bankInformation.Count > 0)
                             {
                                 await SaveBankInformation(con, tran, saveObj);
                             }
 
-                            if (conUser.ENABLESALES_TARGET == 1 && saveObj.salesTarget != null)
+                            if (settings.ENABLESALES_TARGET == 1 && saveObj.salesTarget != null)
                             {
                                 // The sales target takes this account's acid only when it has none
                                 // of its own.
@@ -213,12 +212,12 @@ namespace CustomerLibrary.Features.Customers
                                 }
                             }
 
-                            var additionalDetailsResult = await SaveAdditionalDetails(con, conUser, mode, tran, saveObj);
+                            var additionalDetailsResult = await SaveAdditionalDetails(con, settings, mode, tran, saveObj);
                             if (additionalDetailsResult.status != "ok") return additionalDetailsResult;
                         }
 
                         //save Email ids
-                        if (conUser.EnableTrnWiseEmailingFeatures)
+                        if (settings.EnableTrnWiseEmailingFeatures)
                         {
                             if (!SavePartyEmails(tran, mode, saveObj, out errorMsg))
                             {

@@ -145,7 +145,7 @@ namespace CustomerLibrary.Features.Customers
             }
             return new FunctionResponse { status = "ok" };
         }
-        private async Task<FunctionResponse> AddParty(SqlConnection con, SqlTransaction tran, SystemSettings conUser, string constr, Customer saveObj, MemberCustomer saveMem, AdditionalInfo addInfo, string acid, string errorMsg, string party, string mode, string terminal)
+        private async Task<FunctionResponse> AddParty(SqlConnection con, SqlTransaction tran, SystemSettings settings, string constr, Customer saveObj, MemberCustomer saveMem, AdditionalInfo addInfo, string acid, string errorMsg, string party, string mode, string terminal)
         {
             // The company initial is used as the prefix when a new account id is generated.
             string initial = con.ExecuteScalar<string>("SELECT INITIAL FROM COMPANY", null, tran);
@@ -154,7 +154,7 @@ namespace CustomerLibrary.Features.Customers
             // Setting value 2 for customers (AUTOCUSCODE) or vendors (AUTOSUPCODE) means the code
             // is entered by hand. Any other value means a new acid is generated here. For ledger
             // parties, the generated acid also becomes the customer code.
-            if ((conUser.AUTOCUSCODE != 2 && saveObj.customerPartyAccount.pType == "C") || (conUser.AUTOSUPCODE != 2 && saveObj.customerPartyAccount.pType == "V"))
+            if ((settings.AUTOCUSCODE != 2 && saveObj.customerPartyAccount.pType == "C") || (settings.AUTOSUPCODE != 2 && saveObj.customerPartyAccount.pType == "V"))
             {
                 acid = getAcid(tran, initial, terminal);
                 if (saveObj.isCustomerLedger == 1)
@@ -171,7 +171,7 @@ namespace CustomerLibrary.Features.Customers
             // should go by status, not by this text.
             return new FunctionResponse { status = "ok", result = party + " is not Created Successfully" };
         }
-        private async Task<FunctionResponse> UpdateParty(SqlConnection con, SqlTransaction tran, SystemSettings conUser, string constr, Customer saveObj, MemberCustomer saveMem, AdditionalInfo addInfo, string acid, string errorMsg, string party, string mode)
+        private async Task<FunctionResponse> UpdateParty(SqlConnection con, SqlTransaction tran, SystemSettings settings, string constr, Customer saveObj, MemberCustomer saveMem, AdditionalInfo addInfo, string acid, string errorMsg, string party, string mode)
         {
             // A party that is not a ledger is handled by deactivating its account row, after
             // logging it. The method returns here, before the vendor check and the account save.
@@ -262,13 +262,10 @@ namespace CustomerLibrary.Features.Customers
             {
                 return new FunctionResponse { status = "error", result = "CRM end point is not defined." };
             }
-            // The new instance is replaced at once. The body sent is saveMem itself, serialized
-            // with Newtonsoft.Json.
-            var client = new MemberCustomer();
-            client = saveMem;
+            // The body sent is saveMem itself, serialized with Newtonsoft.Json.
             using (var httpClient = new HttpClient())
             {
-                var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(client), Encoding.UTF8, "application/json");
+                var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(saveMem), Encoding.UTF8, "application/json");
                 using (var response = await httpClient.PostAsync(apiEndPoint, content))
                 {
                     if (response.IsSuccessStatusCode)
@@ -300,7 +297,7 @@ namespace CustomerLibrary.Features.Customers
         /// credit days, credit limit, and finally the duplicate account code when codes are entered
         /// by hand.
         /// </summary>
-        private async Task<FunctionResponse> PartyValidation(SqlTransaction tran, SqlConnection con, FunctionRequest<Customer> saveObject, SystemSettings conUser, string party)
+        private async Task<FunctionResponse> PartyValidation(SqlTransaction tran, SqlConnection con, FunctionRequest<Customer> saveObject, SystemSettings settings, string party)
         {
             Customer saveObj = saveObject.data;
 
@@ -329,7 +326,7 @@ namespace CustomerLibrary.Features.Customers
                 }
             }
 
-            var validateVatResult = ValidateVatNo(tran, conUser, con, saveObj, party);
+            var validateVatResult = ValidateVatNo(tran, settings, con, saveObj, party);
             if (validateVatResult.status != "ok")
             {
                 return validateVatResult;
@@ -347,7 +344,7 @@ namespace CustomerLibrary.Features.Customers
                 pType = saveObj.customerPartyAccount?.pType ?? "C"
             };
 
-            DuplicateValidationResponseDTO validationResult = await DuplicateMobileValidation(customerValidateModel, conUser, con, tran);
+            DuplicateValidationResponseDTO validationResult = await DuplicateMobileValidation(customerValidateModel, settings, con, tran);
             if (validationResult.isError)
             {
                 return new FunctionResponse { status = "error", result = validationResult.messageString };
@@ -367,7 +364,7 @@ namespace CustomerLibrary.Features.Customers
             {
                 // The code is checked for duplicates only when it is typed by hand (setting value
                 // 2). Generated codes are not checked here.
-                if ((conUser.AUTOCUSCODE == 2 && party == "Customer") || (conUser.AUTOSUPCODE == 2 && party == "Vendor"))
+                if ((settings.AUTOCUSCODE == 2 && party == "Customer") || (settings.AUTOSUPCODE == 2 && party == "Vendor"))
                 {
                     var duplicateAccCodeResult = await CheckDuplicateAccode(tran, con, saveObj, party);
                     if (duplicateAccCodeResult.status != "ok")
@@ -456,12 +453,12 @@ namespace CustomerLibrary.Features.Customers
         /// A VAT number may be empty only for overseas parties, or for customers of a B2C company.
         /// Everyone else must give exactly 9 characters.
         /// </summary>
-        private FunctionResponse ValidateVatNo(SqlTransaction tran, SystemSettings conUser, SqlConnection con, Customer saveObj, string party)
+        private FunctionResponse ValidateVatNo(SqlTransaction tran, SystemSettings settings, SqlConnection con, Customer saveObj, string party)
         {
             if (string.IsNullOrEmpty(saveObj?.vatNo))
             {
                 // CompanyType.ToUpper() throws when CompanyType is null.
-                if (saveObj.AdditionalInfo?.isOverSeasCustomer == 1 || (saveObj.customerPartyAccount?.pType == "C" && conUser.CompanyType.ToUpper() == "B2C"))
+                if (saveObj.AdditionalInfo?.isOverSeasCustomer == 1 || (saveObj.customerPartyAccount?.pType == "C" && settings.CompanyType.ToUpper() == "B2C"))
                 {
                     return new FunctionResponse { status = "ok" };
                 }
@@ -472,7 +469,7 @@ namespace CustomerLibrary.Features.Customers
             {
                 if (saveObj.AdditionalInfo?.isOverSeasCustomer != 1)
                 {
-                    if (saveObj.customerPartyAccount?.pType != "C" || conUser.CompanyType.ToUpper() != "B2C")
+                    if (saveObj.customerPartyAccount?.pType != "C" || settings.CompanyType.ToUpper() != "B2C")
                     {
                         /* Tips:
                          * When customer is overseas or customer is B2C company then VatNo could be null or have any other digits.
