@@ -467,8 +467,8 @@ namespace CustomerLibrary.Services
                     }
                     if (saveObj.Count >= 1)
                     {
-                        string Qry6 = @"insert into RMD_ACLIST_DIVISION(ACID,DIV,STAMP,ISACTIVE) values (@ACID,@DIV,convert(float,Getdate()),1)";
-                        tran.Connection.Execute(Qry6, saveObj, tran);
+                        string query = @"insert into RMD_ACLIST_DIVISION(ACID,DIV,STAMP,ISACTIVE) values (@ACID,@DIV,convert(float,Getdate()),1)";
+                        tran.Connection.Execute(query, saveObj, tran);
                     }
                 }
             }

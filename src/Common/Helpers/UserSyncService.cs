@@ -24,24 +24,21 @@ namespace CustomerLibrary.Common.Helpers
         {
             try
             {
-                string URLAsText = "";
+                string baseUrl = "";
                 using (var connection = new SqlConnection(conUser.userConnectionString))
                 {
-                    URLAsText = connection.ExecuteScalar<string>("select SaveSalesTranBaseUrl from SETTING");
+                    baseUrl = connection.ExecuteScalar<string>("select SaveSalesTranBaseUrl from SETTING");
                 }
                 var input = new ExpandoObject();
                 ((IDictionary<string, object>)input)[key] = saveData;
-                dynamic? saveData_ = input;
                 var postData = new ExpandoObject();
-                ((dynamic)postData).data = saveData_;
+                ((dynamic)postData).data = input;
 
-                using var _client = new HttpClient();
-                _client.BaseAddress = new Uri(URLAsText);
-                _client.DefaultRequestHeaders.Accept.Clear();
-                dynamic data = JsonConvert.SerializeObject(postData);
-                StringContent dataToSave;
-                dataToSave = new StringContent(data, Encoding.UTF8, "application/json");
-                using var response = await _client.PostAsync(route, dataToSave);
+                using var client = new HttpClient();
+                client.BaseAddress = new Uri(baseUrl);
+                client.DefaultRequestHeaders.Accept.Clear();
+                var dataToSave = new StringContent(JsonConvert.SerializeObject(postData), Encoding.UTF8, "application/json");
+                using var response = await client.PostAsync(route, dataToSave);
                 if (response.IsSuccessStatusCode)
                 {
                     return new FunctionResponse() { status = "ok", result = "Synced successfully." };

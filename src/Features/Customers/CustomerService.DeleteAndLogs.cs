@@ -109,21 +109,21 @@ namespace CustomerLibrary.Features.Customers
         public static void SetUserActivityLogCL(string TUser, SqlConnection conn, long TSessionId, string FormName, string TrnMode, string WorkDetail = "", string VCHRNO = "", string Remarks = "")
         {
             if (VCHRNO == null) { VCHRNO = ""; }
-            var q = new { TUser, TSessionId, FormName, TrnMode, WorkDetail, VCHRNO, Remarks };
-            const string x = @"INSERT INTO tblUserWorkingLog(LogID,UserId, UserSessId, FormName, TrnDate, TrnTime, TrnMode, WorkDetail, VchrNo, Remarks)
+            var param = new { TUser, TSessionId, FormName, TrnMode, WorkDetail, VCHRNO, Remarks };
+            const string query = @"INSERT INTO tblUserWorkingLog(LogID,UserId, UserSessId, FormName, TrnDate, TrnTime, TrnMode, WorkDetail, VchrNo, Remarks)
                                 VALUES ((SELECT ISNULL(MAX(LogID),0)+1 FROM tblUserWorkingLog), @TUser, @TSessionId, @FormName,  CONVERT(VARCHAR,GETDATE(),101), 
                                 CONVERT(VARCHAR, GETDATE(), 108), @TrnMode, @WorkDetail, @VCHRNO, @Remarks)";
-            conn.Execute(x, q);
+            conn.Execute(query, param);
         }
 
         public static void SetUserActivityLogCL(string TUser, IDbTransaction tran, long TSessionId, string FormName, string TrnMode, string WorkDetail = "", string VCHRNO = "", string Remarks = "")
         {
             if (VCHRNO == null) { VCHRNO = ""; }
-            var q = new { TUser, TSessionId, FormName, TrnMode, WorkDetail, VCHRNO, Remarks };
-            const string x = @"INSERT INTO tblUserWorkingLog(LogID,UserId, UserSessId, FormName, TrnDate, TrnTime, TrnMode, WorkDetail, VchrNo, Remarks)
+            var param = new { TUser, TSessionId, FormName, TrnMode, WorkDetail, VCHRNO, Remarks };
+            const string query = @"INSERT INTO tblUserWorkingLog(LogID,UserId, UserSessId, FormName, TrnDate, TrnTime, TrnMode, WorkDetail, VchrNo, Remarks)
                                 VALUES ((SELECT ISNULL(MAX(LogID),0)+1 FROM tblUserWorkingLog), @TUser, @TSessionId, @FormName,  CONVERT(VARCHAR,GETDATE(),101), 
                                 CONVERT(VARCHAR, GETDATE(), 108), @TrnMode, @WorkDetail, @VCHRNO, @Remarks)";
-            tran.Connection.Execute(x, q, tran);
+            tran.Connection.Execute(query, param, tran);
         }
 
         public async Task SaveMembershipLog(SqlConnection conn, SqlTransaction tran, string memid, string action)
@@ -400,8 +400,7 @@ namespace CustomerLibrary.Features.Customers
         {
             try
             {
-                var conn = GetConnectionString();
-                using (var con = new SqlConnection(conn))
+                using (var con = new SqlConnection(GetConnectionString()))
                 {
                     var whereCondition = string.IsNullOrEmpty(municipality) ? "" : " and Municipality = @municipality";
                     var q = "select distinct Street from WasteManagement.tblCustomerDetailInfo where Street is not null " + whereCondition + " order by Street";

@@ -51,15 +51,13 @@ namespace CustomerLibrary.Features.Customers
                     // tell where the data came from.
                     data.INITIAL = DbHelper.ConUser.userProfile.division;
 
-                    dynamic obj = new ExpandoObject();
-                    obj.data = data;
+                    dynamic body = new ExpandoObject();
+                    body.data = data;
 
                     using var client = new HttpClient();
                     client.BaseAddress = new Uri(baseUrl);
                     client.DefaultRequestHeaders.Accept.Clear();
-                    var data1 = JsonConvert.SerializeObject(obj);
-                    
-                    var content = new StringContent(data1, System.Text.Encoding.UTF8, "application/json");
+                    var content = new StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
                     using HttpResponseMessage response = await client.PostAsync("api/syncPartyMasterToBranchDatabase", content);
 
                     // A non-success HTTP status means the branch database did not take the party.

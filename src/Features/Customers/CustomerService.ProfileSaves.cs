@@ -31,7 +31,7 @@ namespace CustomerLibrary.Features.Customers
         /// </summary>
         public void saveCustomerToAclist(SqlConnection con, SqlTransaction tran, dynamic saveObj, string div)
         {
-            partyObj q = new()
+            partyObj party = new()
             {
                 ACID = saveObj.ACID,
                 ACNAME = saveObj.ACNAME,
@@ -47,7 +47,7 @@ namespace CustomerLibrary.Features.Customers
             };
             // STAMP holds the current date converted to a float, as the other tables in this file
             // do.
-            con.Execute("insert into RMD_ACLIST(ACID,ACNAME,ADDRESS,PHONE,EMAIL,PTYPE, PARENT, ISACTIVE,DIV, VATNO,STAMP, ACTYPE) VALUES (@ACID,@ACNAME,@ADDRESS,@PHONE,@EMAIL,@PTYPE, @PARENT, @ISACTIVE, @DIV,@VATNO,convert(float,getdate()),@ACTYPE)", q, tran);
+            con.Execute("insert into RMD_ACLIST(ACID,ACNAME,ADDRESS,PHONE,EMAIL,PTYPE, PARENT, ISACTIVE,DIV, VATNO,STAMP, ACTYPE) VALUES (@ACID,@ACNAME,@ADDRESS,@PHONE,@EMAIL,@PTYPE, @PARENT, @ISACTIVE, @DIV,@VATNO,convert(float,getdate()),@ACTYPE)", party, tran);
             // The Account sequence is advanced inside the same transaction as the insert, so a
             // rollback undoes both.
             con.Execute("Update RMD_SEQUENCES  set Curno = Curno + 1  where VNAME='Account'", null, tran);
@@ -186,8 +186,7 @@ namespace CustomerLibrary.Features.Customers
             try
             {
                 var query = @"SELECT PhiscalID FROM COMPANY";
-                var PhiscalID = tran.Connection.ExecuteScalar<string>(query, null, tran);
-                salesTarget.phiscalId = PhiscalID;
+                salesTarget.phiscalId = tran.Connection.ExecuteScalar<string>(query, null, tran);
                 query = @"
                 MERGE PARTY_SALESTARGET AS target
                 USING (VALUES (
@@ -343,10 +342,10 @@ namespace CustomerLibrary.Features.Customers
                     // Each email is stamped with the customer's ACID before the insert, overriding
                     // whatever value it carried.
                     saveObj.partyEmails.ForEach(x => { x.ACID = saveObj.acid; });
-                    var queryParams = @"
+                    var query = @"
                     INSERT INTO PartyEmails (ACID, VoucherTypeID, Email)
                     VALUES (@ACID, @VoucherTypeID, @Email)";
-                    tran.Connection.Execute(queryParams, saveObj.partyEmails, tran);
+                    tran.Connection.Execute(query, saveObj.partyEmails, tran);
                 }
                 return true;
             }
@@ -370,13 +369,12 @@ namespace CustomerLibrary.Features.Customers
             var MOBILENO = CP.MOBILENO;
             var EMAIL = CP.EMAIL;
 
-            var Account = tran.Connection.ExecuteScalar<string>(@"select Account from membership where memid = @CUSTID", new { CUSTID }, tran);
-            var Acid = Account;
+            var Acid = tran.Connection.ExecuteScalar<string>(@"select Account from membership where memid = @CUSTID", new { CUSTID }, tran);
 
             // PANNO is stored as VATNO and MOBILENO as MOBILE.
-            var query2 = @"Update Rmd_ACLIST set ACNAME = @ACNAME, ADDRESS = @ADDRESS, VATNO = @VATNO, PHONE = @PHONE, MOBILE = @MOBILE, EMAIL = @EMAIL where ACID = @ACID";
+            var query = @"Update Rmd_ACLIST set ACNAME = @ACNAME, ADDRESS = @ADDRESS, VATNO = @VATNO, PHONE = @PHONE, MOBILE = @MOBILE, EMAIL = @EMAIL where ACID = @ACID";
             if (tran.Connection.Execute(
-                query2, new
+                query, new
                 {
                     ACNAME = CUSTNAME,
                     ADDRESS = ADDRESS,

@@ -34,8 +34,6 @@ public class LedgerGroupService : ILedgerGroupService
                         FROM RMD_ACLIST a WHERE PARENT=@actype and TYPE='G'
                 ";
 
-            var Batasglobal = DbHelper.settings;
-
             using (SqlConnection con = new SqlConnection(DbHelper.SqlConnectionString))
             {
                 var results = await con.QueryAsync<dynamic>(sql, new { actype });
@@ -496,7 +494,6 @@ A.ACCODE,A.ACTYPE, A.isBasicAc FROM RMD_ACLIST A WHERE A.ISACTIVE =1 AND A.TYPE 
 
     public async Task<FunctionResponse> GetAllLedgerList(FunctionRequest<ExportLedgerFilterDto> filterObj)
     {
-        var usr = new ConnectingUser();
         var filterData = filterObj.data;
         using SqlConnection con = new SqlConnection(DbHelper.SqlConnectionString);
 
@@ -578,7 +575,6 @@ A.ACCODE,A.ACTYPE, A.isBasicAc FROM RMD_ACLIST A WHERE A.ISACTIVE =1 AND A.TYPE 
 
     public async Task<FunctionResponse> GetLedgerByFilter(FunctionRequest<LedgerFilterDto> filterObj)
     {
-        var usr = new ConnectingUser();
         var filterData = filterObj.data;
         var qry = "";
         using SqlConnection con = new SqlConnection(DbHelper.SqlConnectionString);
