@@ -176,11 +176,11 @@ namespace CustomerLibrary.Features.CommonEndpoints
                 // ExecuteScalar<int> gives 0 when no row exists, which marks a company with no
                 // sequence yet. The read locks the row (or its absence) until the transaction ends,
                 // so a second save waits and reads the number after this one.
-                var resultSet = tran.Connection.ExecuteScalar<int>("SELECT TOP (1) CURNO FROM MASTER_TABLE_SEQUENCES WITH (UPDLOCK, HOLDLOCK) WHERE TABLENAME='ORGANIZATION_TYPE_MASTER' AND COMPANYID=@COMPANYID", new { COMPANYID }, transaction: tran);
-                var SEQUENCE = COMPANYID + "-" + resultSet;
+                var curNo = tran.Connection.ExecuteScalar<int>("SELECT TOP (1) CURNO FROM MASTER_TABLE_SEQUENCES WITH (UPDLOCK, HOLDLOCK) WHERE TABLENAME='ORGANIZATION_TYPE_MASTER' AND COMPANYID=@COMPANYID", new { COMPANYID }, transaction: tran);
+                var SEQUENCE = COMPANYID + "-" + curNo;
                 // On first use the row is inserted at 1 and the code uses 1; the update below then
                 // moves CURNO to 2 so the next call gets "-2".
-                if (resultSet == 0)
+                if (curNo == 0)
                 {
                     tran.Connection.Execute("INSERT INTO MASTER_TABLE_SEQUENCES(TABLENAME,COMPANYID,CURNO) VALUES('ORGANIZATION_TYPE_MASTER',@COMPANYID,1)", new { COMPANYID }, transaction: tran);
                     SEQUENCE = $"{COMPANYID}-1";

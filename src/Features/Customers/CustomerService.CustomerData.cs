@@ -128,7 +128,7 @@ namespace CustomerLibrary.Features.Customers
                     // For "C" the incoming acid is a MEMID, so the two can differ.
                     var additionalInfo = await dbConnection.QueryFirstOrDefaultAsync<AdditionalInfo>(additionalInfoSQL, new { Acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
                     var result = await dbConnection.QueryFirstOrDefaultAsync<CustomerPartyAccount>("SELECT type, parent, ptype,acType, termsAndConditions,MAPID mapId from rmd_aclist where acid = @acid", new { acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
-                    var isCreditDaysExists = await dbConnection.QueryFirstOrDefaultAsync<AdditionalDetails>("SELECT CreditRemindDays from RMD_ACLIST_ADDITIONALINFO where acid = @acid", new { acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
+                    var additionalDetails = await dbConnection.QueryFirstOrDefaultAsync<AdditionalDetails>("SELECT CreditRemindDays from RMD_ACLIST_ADDITIONALINFO where acid = @acid", new { acid = new DbString { Value = customerInfo.ACID, Length = 200, IsAnsi = true } });
                     // The division list is built even when no account row exists if
                     // DivisionWiseCustomerListing is on. An empty CustomerPartyAccount is used as
                     // its holder in that case.
@@ -271,7 +271,7 @@ namespace CustomerLibrary.Features.Customers
                         balanceAmount = GetBalanceAmount(dbConnection, customerInfo.ACID, ptype),
                         wsmCustomerCode = settings.EnableWasteMgtFeatures == 1 ? GetWSMCustomerCode(customerInfo.CUSTID) : null,
                         emailList = partyEmails.ToList(),
-                        additionalDetails = isCreditDaysExists,
+                        additionalDetails = additionalDetails,
                         customerInfo = customerMergeInfo
                     };
                     return new FunctionResponse() { status = "ok", result = info };

@@ -88,11 +88,11 @@ public class LedgerGroupService : ILedgerGroupService
         var pathQuery = DbHelper.settings.EnabledPathBasedMasterSearch == 0 || string.IsNullOrEmpty(path) ? "" : " and A.acidPath like concat('%\\',@path,'\\%') and A.acid <> @path ";
 
         var qry = "";
-        string flagAccountTye = "ACCOUNT";
+        string flagAccountType = "ACCOUNT";
         int flag = 0;
         if (path?.StartsWith("PA") == true)
         {
-            flagAccountTye = "PARTY";
+            flagAccountType = "PARTY";
             flag = 1;
         }
         if (DbHelper.settings.EnabledPathBasedMasterSearch == 0 && !string.IsNullOrEmpty(path))
@@ -100,7 +100,7 @@ public class LedgerGroupService : ILedgerGroupService
             qry = $@"
 SELECT A.SERIAL,A.ACID,A.ACNAME,A.PARENT as PARENT_CODE,A.TYPE,A.MAPID,A.PType, A.LEVELS,A.HSN_SACCODE,A.HASSUBLEDGER,A.MCAT,A.CRLIMIT,A.ACCODE,A.ACTYPE, A.isBasicAc 
 FROM RMD_ACLIST A
-INNER JOIN ( SELECT * FROM  DBO.TreeExpandFunction_Account(@path,'{flagAccountTye}',0,0,0,{flag}) T WHERE TYPE = 'G' ) T ON T.ACID = A.ACID 
+INNER JOIN ( SELECT * FROM  DBO.TreeExpandFunction_Account(@path,'{flagAccountType}',0,0,0,{flag}) T WHERE TYPE = 'G' ) T ON T.ACID = A.ACID 
 WHERE A.ISACTIVE =1 AND A.TYPE = 'G' AND A.ACID NOT IN ('LB01001','AC','AG01001','{sdebitors}','{screditor}')  order by A.ACNAME asc 
 ";
         }
@@ -239,14 +239,14 @@ A.ACCODE,A.ACTYPE, A.isBasicAc FROM RMD_ACLIST A WHERE A.ISACTIVE =1 AND A.TYPE 
     public string GetLedgerGroupsQuery(string path = null)
     {
         var pathQuery = DbHelper.settings.EnabledPathBasedMasterSearch == 0 || string.IsNullOrEmpty(path) ? "" : " and lg.acidPath like concat('%\\',@path,'\\%') and lg.acid <> @path ";
-        string flagAccountTye = "ACCOUNT";
+        string flagAccountType = "ACCOUNT";
         string backQueryEx = " and lg.ACID not like 'PA%' ";
         var sdebitors = DbHelper.settings.SundryDebtors;
         var screditor = DbHelper.settings.SundryCreditors;
         int flag = 0;
         if (path?.StartsWith("PA") == true)
         {
-            flagAccountTye = "PARTY";
+            flagAccountType = "PARTY";
             flag = 1;
             backQueryEx = "";
         }
@@ -256,7 +256,7 @@ A.ACCODE,A.ACTYPE, A.isBasicAc FROM RMD_ACLIST A WHERE A.ISACTIVE =1 AND A.TYPE 
         {
             qry = $@"SELECT lg.SERIAL, lg.PARENT AS parentacid, p.ACNAME AS parentacname, lg.ACID AS acid, lg.ACNAME AS acname, b.ACNAME AS actype, lg.ISACTIVE, lg.ACTIVATE, lg.isBasicAc
     FROM RMD_ACLIST lg 
-    INNER JOIN ( SELECT * FROM  DBO.TreeExpandFunction_Account(@path,'{flagAccountTye}',0,0,0,{flag}) T WHERE TYPE = 'G') T ON T.ACID = lg.ACID 
+    INNER JOIN ( SELECT * FROM  DBO.TreeExpandFunction_Account(@path,'{flagAccountType}',0,0,0,{flag}) T WHERE TYPE = 'G') T ON T.ACID = lg.ACID 
     LEFT JOIN RMD_ACLIST p ON lg.PARENT = p.ACID
     LEFT JOIN RMD_ACLIST B ON lg.ACTYPE = B.ACID
     WHERE lg.ISACTIVE = 1 and lg.type = 'G' and lg.acid not in ('LB01001','AC','AG01001','{sdebitors}','{screditor}') {backQueryEx}";
